@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using NORNETO.Framework.WindowsControl;
 using NORNETO.Framework.Utility;
+using NORNETO.Framework.Data;
 
 using System.Windows.Forms;
 

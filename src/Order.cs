@@ -171,7 +171,7 @@ namespace NORNETO.Products.ERP.TAOBAO
                                                     // response.
                                                     CurrentWB = new TaobaoWebBrowser();
                                                     CurrentWB.CustomerNavigate("http://trade.taobao.com/trade/detail/trade_item_detail.htm?biz_order_id=" + lydh);
-                                                    doEvents(CurrentWB);
+                                                    ApiEngine.BaseEngine.DoEvents(CurrentWB);
                                                     int iSign = 0;
                                                     string wzmc = "";
                                                     // If the J_TabView element is absent, nothing for

@@ -160,7 +160,7 @@ namespace NORNETO.Products.ERP.TAOBAO
                                             // doEvents waits for.
                                             CurrentWB = new TaobaoWebBrowser();
                                             CurrentWB.CustomerNavigate("http://trade.taobao.com/trade/detail/trade_item_detail.htm?biz_order_id=" + tbnum);
-                                            doEvents(CurrentWB);
+                                            ApiEngine.BaseEngine.DoEvents(CurrentWB);
 
                                             int pay_type = 0;
                                             string item_meal_name = "";

@@ -1,4 +1,4 @@
-using NORNETO.Framework.Windows;
+using NORNETO.Framework.Data;
 using System;
 using System.Collections.Generic;
 using System.Data;
