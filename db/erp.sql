@@ -108,3 +108,57 @@ begin
     select 1
 end
 GO
+
+-- The shop's own categories, as taobao.sellercats.list.get gives them.
+create table TB_DPSPFL (
+    guid uniqueidentifier not null primary key,
+    dp_guid uniqueidentifier not null,
+    cid nvarchar(50) not null,
+    parent_cid nvarchar(50) null,
+    [name] nvarchar(200) null,
+    pic_url nvarchar(500) null,
+    sort_order nvarchar(20) null
+)
+GO
+
+-- Taobao's category tree; FLB is the guid of the parent category.
+create table LEIBIE (
+    guid uniqueidentifier not null primary key,
+    cid nvarchar(50) not null,
+    FLB uniqueidentifier null,
+    [name] nvarchar(200) null,
+    parent_cid nvarchar(50) null,
+    is_parent nvarchar(10) null,
+    status nvarchar(20) null,
+    sort_order nvarchar(20) null
+)
+GO
+
+-- The properties of a category.
+create table lbsx (
+    guid uniqueidentifier not null primary key,
+    lb_guid uniqueidentifier null,
+    pid nvarchar(50) not null,
+    [name] nvarchar(200) null,
+    is_key_prop nvarchar(10) null,
+    is_sale_prop nvarchar(10) null,
+    is_color_prop nvarchar(10) null,
+    is_enum_prop nvarchar(10) null,
+    is_input_prop nvarchar(10) null,
+    must nvarchar(10) null,
+    multi nvarchar(10) null,
+    status nvarchar(20) null,
+    sort_order nvarchar(20) null
+)
+GO
+
+-- The values of a category property.
+create table lbsxsxz (
+    guid uniqueidentifier not null primary key,
+    lbsx_guid uniqueidentifier null,
+    vid nvarchar(50) not null,
+    [name] nvarchar(200) null,
+    status nvarchar(20) null,
+    sort_order nvarchar(20) null
+)
+GO
