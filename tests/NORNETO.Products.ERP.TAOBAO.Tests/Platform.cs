@@ -38,8 +38,7 @@ namespace NORNETO.Products.ERP.TAOBAO.Tests
             TestDb.Fresh();
             server = Server;
             string guid = Guid.NewGuid().ToString();
-            SqlHelper.ExecuteNonQuery(TestDb.ConnectionString, CommandType.Text,
-                "insert into TB_DianPu (guid, nick, ZhangHao, PWD) values (@guid, @nick, @nick, @pwd)",
+            TestDb.Exec("insert into TB_DianPu (guid, nick, ZhangHao, PWD) values (@guid, @nick, @nick, @pwd)",
                 new SqlParameter("@guid", guid), new SqlParameter("@nick", nick), new SqlParameter("@pwd", Convert.ToBase64String(Encoding.UTF8.GetBytes(password))));
             return guid;
         }

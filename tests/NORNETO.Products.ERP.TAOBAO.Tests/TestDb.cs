@@ -23,6 +23,11 @@ namespace NORNETO.Products.ERP.TAOBAO.Tests
             SqlHelper.ExecuteNonQuery(ConnectionString, CommandType.Text, File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "erp.sql")));
         }
 
+        public static int Exec(string sql, params System.Data.SqlClient.SqlParameter[] parms)
+        {
+            return SqlHelper.ExecuteNonQuery(ConnectionString, CommandType.Text, sql, parms);
+        }
+
         public static DataTable Query(string sql, params System.Data.SqlClient.SqlParameter[] parms)
         {
             return SqlHelper.ExecuteDataset(ConnectionString, CommandType.Text, sql, parms).Tables[0];
