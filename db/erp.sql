@@ -63,7 +63,13 @@ create table SHANGPIN (
     [desc] nvarchar(4000) null,
     props nvarchar(2000) null,
     sale_props nvarchar(2000) null,
-    images image null
+    images image null,
+    approve_status nvarchar(20) null,
+    has_discount nvarchar(10) null,
+    list_time nvarchar(50) null,
+    delist_time nvarchar(50) null,
+    pic_path nvarchar(500) null,
+    property_alias nvarchar(2000) null
 )
 GO
 
@@ -161,4 +167,222 @@ create table lbsxsxz (
     status nvarchar(20) null,
     sort_order nvarchar(20) null
 )
+GO
+
+-- A product's item on a shop's Taobao: tb_guid is the item's iid; tbsj 1 on sale, 0 in stock.
+create table TB_SHANGPIN (
+    guid uniqueidentifier not null primary key,
+    sp_guid uniqueidentifier not null,
+    dp_guid uniqueidentifier not null,
+    tb_guid nvarchar(50) null,
+    tbsj int null
+)
+GO
+
+-- Stock of a product in a warehouse (ck_guid) and bin (kw_guid), one row a colour (ys:ysz) and size
+-- (cm:cmz); sl_2 is what is available, sl_5 what was last sent to Taobao.
+create table spkcb (
+    guid uniqueidentifier not null primary key,
+    sp_guid uniqueidentifier not null,
+    ck_guid uniqueidentifier null,
+    kw_guid uniqueidentifier null,
+    ys nvarchar(50) null,
+    ysz nvarchar(50) null,
+    cm nvarchar(50) null,
+    cmz nvarchar(50) null,
+    outer_id nvarchar(100) null,
+    sl_2 int not null default 0,
+    sl_5 int null
+)
+GO
+
+-- A product's settings per shop: zdtbkc 1 sends its stock to Taobao.
+create table tb_dpph (
+    guid uniqueidentifier not null primary key,
+    sp_guid uniqueidentifier not null,
+    dp_guid uniqueidentifier not null,
+    zdtbkc int not null default 0
+)
+GO
+
+-- The log of listing (SJ) and delisting (XJ) on Taobao.
+create table TB_SHANGPIN_SJ (
+    guid uniqueidentifier not null primary key,
+    DJ_ID nvarchar(50) null,
+    TB_GUID nvarchar(50) null,
+    Res nvarchar(500) null,
+    SHR nvarchar(50) null,
+    SXJ nvarchar(10) null,
+    RQ datetime null
+)
+GO
+
+-- What the upload sends for a product: the item, then its SKUs' properties, prices, quantities and
+-- outer ids, each one comma-separated value ('' without SKUs). The stock counted is the shop's
+-- warehouse and bin.
+create procedure p_TB_SHANGPIN_GetInfo
+    @DP_GUID nvarchar(50),
+    @CK_GUID nvarchar(50),
+    @KW_GUID nvarchar(50),
+    @SP_GUID nvarchar(50)
+as
+begin
+    set nocount on
+    declare @props nvarchar(4000), @prices nvarchar(4000), @quantities nvarchar(4000), @outer_ids nvarchar(4000)
+    declare @sku uniqueidentifier, @sep nvarchar(1)
+    select @props = '', @prices = '', @quantities = '', @outer_ids = '', @sep = ''
+
+    select s.images, isnull((select t.tb_guid from TB_SHANGPIN t where t.sp_guid = s.guid and t.dp_guid = @DP_GUID), '') as tb_guid,
+        isnull(s.approve_status, 'onsale') as approve_status, s.cid,
+        isnull((select sum(k.sl_2) from spkcb k where k.sp_guid = s.guid and k.ck_guid = @CK_GUID and k.kw_guid = @KW_GUID), 0) as KYKC,
+        s.price, s.SPDM2, s.[desc], s.location_state, s.valid_thru, s.has_invoice, s.has_warranty, s.auto_repost, s.has_showcase,
+        s.freight_payer, isnull(s.has_discount, 'false') as has_discount, s.type, s.stuff_status, s.location_city, s.props,
+        s.post_fee, s.express_fee, s.ems_fee, s.list_time
+    from SHANGPIN s where s.guid = @SP_GUID
+
+    select @sku = min(guid) from spkcb where sp_guid = @SP_GUID and ck_guid = @CK_GUID and kw_guid = @KW_GUID and isnull(ys, '') <> ''
+    while @sku is not null
+    begin
+        select @props = concat(@props, @sep, ys, ':', ysz, case when isnull(cmz, '') = '' then '' else concat(';', cm, ':', cmz) end),
+            @quantities = concat(@quantities, @sep, case when sl_2 < 0 then 0 else sl_2 end),
+            @outer_ids = concat(@outer_ids, @sep, isnull(outer_id, ''))
+        from spkcb where guid = @sku
+        select @prices = concat(@prices, @sep, price) from SHANGPIN where guid = @SP_GUID
+        set @sep = ','
+        select @sku = min(guid) from spkcb
+        where sp_guid = @SP_GUID and ck_guid = @CK_GUID and kw_guid = @KW_GUID and isnull(ys, '') <> '' and guid > @sku
+    end
+
+    select @props
+    select @prices
+    select @quantities
+    select @outer_ids
+end
+GO
+
+-- Records the iid that Taobao gave the shop's item for a product.
+create procedure p_TB_SHANGPIN_UPLOAD_SUC
+    @DP_GUID nvarchar(50),
+    @SP_GUID nvarchar(50),
+    @tbguid nvarchar(50)
+as
+begin
+    set nocount on
+    if exists (select 1 from TB_SHANGPIN where sp_guid = @SP_GUID and dp_guid = @DP_GUID)
+        update TB_SHANGPIN set tb_guid = @tbguid where sp_guid = @SP_GUID and dp_guid = @DP_GUID
+    else
+        insert into TB_SHANGPIN (guid, sp_guid, dp_guid, tb_guid) values (newid(), @SP_GUID, @DP_GUID, @tbguid)
+end
+GO
+
+-- The quantity to list the shop's item iid with: the available stock of its product in the shop's
+-- warehouse and bin.
+create procedure p_TB_SHANGPIN_SL
+    @dp_guid nvarchar(50),
+    @TBGUID nvarchar(50)
+as
+begin
+    set nocount on
+    declare @ck nvarchar(50), @kw nvarchar(50)
+    select @ck = CK_GUID, @kw = KW_GUID from TB_DianPu where guid = @dp_guid
+    select isnull(sum(k.sl_2), 0) from spkcb k, TB_SHANGPIN t
+    where t.dp_guid = @dp_guid and t.tb_guid = @TBGUID and k.sp_guid = t.sp_guid and k.ck_guid = @ck and k.kw_guid = @kw
+end
+GO
+
+-- Logs the result of listing (SJ) or delisting (XJ) an item.
+create procedure p_TB_SHANGPIN_SJ
+    @DJ_ID nvarchar(50),
+    @TB_GUID nvarchar(50),
+    @Res nvarchar(500),
+    @SHR nvarchar(50),
+    @SXJ nvarchar(10)
+as
+begin
+    set nocount on
+    insert into TB_SHANGPIN_SJ (guid, DJ_ID, TB_GUID, Res, SHR, SXJ, RQ) values (newid(), @DJ_ID, @TB_GUID, @Res, @SHR, @SXJ, getdate())
+end
+GO
+
+-- Stores a Taobao item of the shop as an ERP product (by its outer id, huohao) and links the two;
+-- 1 once stored.
+create procedure p_TB_SHANGPIN_DownLoad
+    @sp_guid nvarchar(50),
+    @huohao nvarchar(100),
+    @title nvarchar(200),
+    @type nvarchar(20),
+    @cid nvarchar(50),
+    @seller_cids nvarchar(500),
+    @props nvarchar(2000),
+    @desc nvarchar(4000),
+    @pic_path nvarchar(500),
+    @valid_thru nvarchar(20),
+    @list_time nvarchar(50),
+    @delist_time nvarchar(50),
+    @stuff_status nvarchar(20),
+    @location_state nvarchar(50),
+    @location_city nvarchar(50),
+    @price nvarchar(20),
+    @post_fee nvarchar(20),
+    @express_fee nvarchar(20),
+    @ems_fee nvarchar(20),
+    @has_discount nvarchar(10),
+    @freight_payer nvarchar(20),
+    @has_invoice nvarchar(10),
+    @has_warranty nvarchar(10),
+    @has_showcase nvarchar(10),
+    @increment nvarchar(20),
+    @auto_repost nvarchar(10),
+    @approve_status nvarchar(20),
+    @postage_id nvarchar(50),
+    @product_id nvarchar(50),
+    @property_alias nvarchar(2000),
+    @dp_guid nvarchar(50),
+    @tbsj int
+as
+begin
+    set nocount on
+    declare @guid uniqueidentifier
+    select @guid = guid from SHANGPIN where SPDM = @huohao
+    if @guid is null
+    begin
+        set @guid = newid()
+        insert into SHANGPIN (guid, SPDM) values (@guid, @huohao)
+    end
+    update SHANGPIN set SPDM2 = @title, type = @type, cid = @cid, seller_cids = @seller_cids, props = @props, [desc] = @desc,
+        pic_path = @pic_path, valid_thru = @valid_thru, list_time = @list_time, delist_time = @delist_time, stuff_status = @stuff_status,
+        location_state = @location_state, location_city = @location_city, price = @price, post_fee = @post_fee, express_fee = @express_fee,
+        ems_fee = @ems_fee, has_discount = @has_discount, freight_payer = @freight_payer, has_invoice = @has_invoice,
+        has_warranty = @has_warranty, has_showcase = @has_showcase, auto_repost = @auto_repost, approve_status = @approve_status,
+        property_alias = @property_alias
+    where guid = @guid
+    if exists (select 1 from TB_SHANGPIN where dp_guid = @dp_guid and tb_guid = @sp_guid)
+        update TB_SHANGPIN set sp_guid = @guid, tbsj = @tbsj where dp_guid = @dp_guid and tb_guid = @sp_guid
+    else
+        insert into TB_SHANGPIN (guid, sp_guid, dp_guid, tb_guid, tbsj) values (newid(), @guid, @dp_guid, @sp_guid, @tbsj)
+    select 1
+end
+GO
+
+-- What pushing stock needs for the shop's product: its stock rows (only when the product has an item
+-- on the shop), the item's iid, the available and the last sent quantity, and 0 when the product has
+-- SKUs (colours), else 1.
+create procedure p_TB_SKU_Str_AUTO_UPDATE_SPKC
+    @DP_GUID nvarchar(50),
+    @SP_GUID nvarchar(50)
+as
+begin
+    set nocount on
+    declare @ck nvarchar(50), @kw nvarchar(50), @total int, @sent int
+    select @ck = CK_GUID, @kw = KW_GUID from TB_DianPu where guid = @DP_GUID
+    select k.guid, s.price, k.ys, k.ysz, k.cm, k.cmz, k.sl_2
+    from spkcb k inner join SHANGPIN s on s.guid = k.sp_guid
+    where k.sp_guid = @SP_GUID and k.ck_guid = @ck and k.kw_guid = @kw
+        and exists (select 1 from TB_SHANGPIN t where t.sp_guid = k.sp_guid and t.dp_guid = @DP_GUID and isnull(t.tb_guid, '') <> '')
+    order by k.guid
+    select tb_guid from TB_SHANGPIN where sp_guid = @SP_GUID and dp_guid = @DP_GUID
+    select @total = isnull(sum(sl_2), 0), @sent = isnull(sum(sl_5), 0) from spkcb where sp_guid = @SP_GUID and ck_guid = @ck and kw_guid = @kw
+    select @total, @sent
+    select case when exists (select 1 from spkcb where sp_guid = @SP_GUID and ck_guid = @ck and kw_guid = @kw and isnull(ys, '') <> '') then 0 else 1 end
+end
 GO

@@ -153,12 +153,14 @@ namespace NORNETO.Products.ERP.TAOBAO
             {
                 StreamReader httpStream = new StreamReader(http_res.GetResponseStream(), Encoding.UTF8);
                 string resHtml = httpStream.ReadToEnd();
+                http_res.Close();
                 XmlDocument doc1 = new XmlDocument();
                 doc1.LoadXml(resHtml);
                 return doc1;
             }
             else
             {
+                http_res.Close();
                 return null;
             }
         }

@@ -9,10 +9,11 @@ namespace TaobaoPlatform
 {
     internal static class Multipart
     {
-        /// <summary>The text parts by name; a file part is given as Base64 of its bytes.</summary>
-        public static NameValueCollection Read(HttpListenerRequest request)
+        /// <summary>The text parts by name; the bytes of the file part (null without one) in file.</summary>
+        public static NameValueCollection Read(HttpListenerRequest request, out byte[] file)
         {
             NameValueCollection values = new NameValueCollection();
+            file = null;
             string type = request.ContentType ?? "";
             int at = type.IndexOf("boundary=", StringComparison.OrdinalIgnoreCase);
             if (at < 0) return values;
@@ -37,7 +38,10 @@ namespace TaobaoPlatform
                 string content = part.Substring(headerEnd + 4);
                 if (content.EndsWith("\r\n")) content = content.Substring(0, content.Length - 2);
                 byte[] bytes = latin1.GetBytes(content);
-                values.Add(name, headers.Contains("filename=") ? Convert.ToBase64String(bytes) : Encoding.UTF8.GetString(bytes));
+                if (headers.Contains("filename="))
+                    file = bytes;
+                else
+                    values.Add(name, Encoding.UTF8.GetString(bytes));
             }
             return values;
         }

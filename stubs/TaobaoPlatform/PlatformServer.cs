@@ -101,8 +101,9 @@ namespace TaobaoPlatform
                 {
                     if (page == "sip.alisoft.com/sip/rest")
                     {
-                        if (request.HttpMethod == "POST") query = Multipart.Read(request);
-                        Rest(query, response);
+                        byte[] image = null;
+                        if (request.HttpMethod == "POST") query = Multipart.Read(request, out image);
+                        Rest(query, image, response);
                     }
                     else if (page == "login.taobao.com/member/login.jhtml") SignIn(query, request, response);
                     else if (page == "login.taobao.com/sip/session") BindSession(query, request, response);
@@ -224,7 +225,7 @@ namespace TaobaoPlatform
             return null;
         }
 
-        private void Rest(NameValueCollection query, HttpListenerResponse response)
+        private void Rest(NameValueCollection query, byte[] image, HttpListenerResponse response)
         {
             DateTime now = DateTime.UtcNow;
             while (calls.Count > 0 && (now - calls.Peek()).TotalSeconds >= 1) calls.Dequeue();
@@ -248,27 +249,32 @@ namespace TaobaoPlatform
                 Error(response, "1004", "invalid sip_sessionid");
                 return;
             }
-            Api api = new Api(data, query, nick);
             XElement answer;
             try
             {
-                answer = api.Call(query["sip_apiname"]);
+                answer = new Api(data, query, image, nick).Call(query["sip_apiname"]);
             }
             catch (ApiException e)
             {
-                Error(response, e.Code, e.Message, e.Args);
-                return;
+                // The call went through SIP; the method's own error is the answer.
+                answer = ErrorRsp(e.Code, e.Message, e.Args);
             }
             response.Headers.Add("sip_status", "9999");
             Send(response, 200, "text/xml; charset=utf-8", answer.ToString(SaveOptions.DisableFormatting));
         }
 
-        private static void Error(HttpListenerResponse response, string code, string msg, params XElement[] args)
+        private static XElement ErrorRsp(string code, string msg, params XElement[] args)
         {
             XElement rsp = new XElement("error_rsp", new XElement("code", code), new XElement("msg", msg));
             if (args.Length > 0) rsp.Add(new XElement("args", args));
+            return rsp;
+        }
+
+        /// <summary>A refusal by SIP itself: its code is the sip_status.</summary>
+        private static void Error(HttpListenerResponse response, string code, string msg)
+        {
             response.Headers.Add("sip_status", code);
-            Send(response, 200, "text/xml; charset=utf-8", rsp.ToString(SaveOptions.DisableFormatting));
+            Send(response, 200, "text/xml; charset=utf-8", ErrorRsp(code, msg).ToString(SaveOptions.DisableFormatting));
         }
     }
 

@@ -32,13 +32,19 @@ namespace NORNETO.Products.ERP.TAOBAO.Tests
             }
         }
 
-        /// <summary>A fresh database with one shop; its guid.</summary>
+        public const string Warehouse = "5C1E0A4B-7D21-4C3F-9E55-0A9D3C2B1F01";
+        public const string Bin = "5C1E0A4B-7D21-4C3F-9E55-0A9D3C2B1F02";
+
+        /// <summary>A fresh database with one shop (in the warehouse and bin above), the platform as its data file has it; the shop's guid.</summary>
         public static string FreshShop(string nick = Nick, string password = Password)
         {
             TestDb.Fresh();
+            if (server != null) server.Dispose();
+            server = null;
             server = Server;
             string guid = Guid.NewGuid().ToString();
-            TestDb.Exec("insert into TB_DianPu (guid, nick, ZhangHao, PWD) values (@guid, @nick, @nick, @pwd)",
+            TestDb.Exec("insert into TB_DianPu (guid, nick, ZhangHao, PWD, CK_GUID, KW_GUID) values (@guid, @nick, @nick, @pwd, @ck, @kw)",
+                new SqlParameter("@ck", Warehouse), new SqlParameter("@kw", Bin),
                 new SqlParameter("@guid", guid), new SqlParameter("@nick", nick), new SqlParameter("@pwd", Convert.ToBase64String(Encoding.UTF8.GetBytes(password))));
             return guid;
         }

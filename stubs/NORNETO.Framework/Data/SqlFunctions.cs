@@ -1,5 +1,5 @@
 // Part of the SQL Server stand-in (see SqlHelper.cs): the T-SQL functions that the ERP's SQL calls,
-// registered with SQLite under their T-SQL names.
+// registered with SQLite under their T-SQL names (ISNULL becomes SQLite's ifnull, see SqlHelper).
 using System;
 using System.Linq;
 using Mono.Data.Sqlite;
@@ -13,7 +13,7 @@ namespace NORNETO.Framework.Data
         public static void Register()
         {
             if (registered) return;
-            foreach (Type t in new[] { typeof(NewId), typeof(GetDate), typeof(IsNull), typeof(Len), typeof(CharIndex), typeof(Concat) })
+            foreach (Type t in new[] { typeof(NewId), typeof(GetDate), typeof(Len), typeof(CharIndex), typeof(Concat) })
                 SqliteFunction.RegisterFunction(t);
             registered = true;
         }
@@ -38,15 +38,6 @@ namespace NORNETO.Framework.Data
             public override object Invoke(object[] args)
             {
                 return DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff");
-            }
-        }
-
-        [SqliteFunction(Name = "isnull", Arguments = 2, FuncType = FunctionType.Scalar)]
-        private class IsNull : SqliteFunction
-        {
-            public override object Invoke(object[] args)
-            {
-                return IsNullValue(args[0]) ? args[1] : args[0];
             }
         }
 

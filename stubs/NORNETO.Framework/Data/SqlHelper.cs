@@ -279,7 +279,7 @@ namespace NORNETO.Framework.Data
             return repl;
         }
 
-        /// <summary>The fragment's text as SQLite reads it: variables lower-cased (and noted), N'..' without its N.</summary>
+        /// <summary>The fragment's text as SQLite reads it: variables lower-cased (and noted), N'..' without its N, isnull as ifnull.</summary>
         private static string Render(TSqlFragment f, List<string> used, Dictionary<int, KeyValuePair<int, string>> repl)
         {
             StringBuilder sb = new StringBuilder();
@@ -301,6 +301,10 @@ namespace NORNETO.Framework.Data
                         break;
                     case TSqlTokenType.UnicodeStringLiteral:
                         sb.Append(t.Text.Substring(1));
+                        break;
+                    case TSqlTokenType.Identifier:
+                        // ISNULL is an operator word in SQLite; its ifnull() does the same.
+                        sb.Append(string.Equals(t.Text, "isnull", StringComparison.OrdinalIgnoreCase) ? "ifnull" : t.Text);
                         break;
                     case TSqlTokenType.SingleLineComment:
                     case TSqlTokenType.MultilineComment:
