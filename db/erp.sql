@@ -386,3 +386,206 @@ begin
     select case when exists (select 1 from spkcb where sp_guid = @SP_GUID and ck_guid = @ck and kw_guid = @kw and isnull(ys, '') <> '') then 0 else 1 end
 end
 GO
+
+-- The ERP's orders. LYDH is the Taobao trade id, HYMC the buyer, TBZT the trade's refund status as
+-- last seen; SHENHE 1 once audited, ZF 1 once voided. The page fields come from the trade detail page.
+create table dd (
+    guid uniqueidentifier not null primary key,
+    DP_GUID uniqueidentifier not null,
+    LYDH nvarchar(50) not null,
+    HYMC nvarchar(100) null,
+    ZFBZH nvarchar(100) null,
+    ZFJE decimal(18, 2) null,
+    WLFY decimal(18, 2) null,
+    YUMI nvarchar(200) null,
+    bz nvarchar(1000) null,
+    TCMC nvarchar(200) null,
+    YMLY nvarchar(1000) null,
+    YMNR nvarchar(4000) null,
+    MJLY nvarchar(1000) null,
+    XDRQ datetime null,
+    FKRQ datetime null,
+    HDFK int not null default 0,
+    FWF decimal(18, 2) null,
+    WZMC nvarchar(200) null,
+    TBZT nvarchar(50) null,
+    SHENHE int not null default 0,
+    ZF int not null default 0,
+    WarningText nvarchar(1000) not null default ''
+)
+GO
+
+-- The lines of an order that wait for shipment.
+create table dd_mx (
+    guid uniqueidentifier not null primary key,
+    dd_guid uniqueidentifier not null,
+    iid nvarchar(50) null,
+    sku_id nvarchar(50) null,
+    sku_properties nvarchar(500) null,
+    title nvarchar(200) null,
+    num int null,
+    price decimal(18, 2) null,
+    adjust_fee decimal(18, 2) null,
+    total_fee decimal(18, 2) null
+)
+GO
+
+create view VW_DDList as
+select guid, DP_GUID, LYDH, HYMC, SHENHE, ZF, WarningText from dd
+GO
+
+create view V_DD as
+select guid, DP_GUID, LYDH, HYMC, SHENHE, ZF, WarningText from dd
+GO
+
+-- Whether a trade is to be imported: -1 when it is already there with this refund status, -2 when it
+-- is there and its refund status changed (the new one is kept), 0 when it is new.
+create procedure p_TB_DD_GETSTATUS
+    @lydh nvarchar(50),
+    @tbstatus nvarchar(50)
+as
+begin
+    set nocount on
+    declare @old nvarchar(50)
+    if not exists (select 1 from dd where LYDH = @lydh)
+    begin
+        select 0
+        return
+    end
+    select @old = isnull(TBZT, '') from dd where LYDH = @lydh
+    if @old = isnull(@tbstatus, '')
+    begin
+        select -1
+        return
+    end
+    update dd set TBZT = @tbstatus where LYDH = @lydh
+    select -2
+end
+GO
+
+-- Stores a trade as an order of the shop with its lines "iid#properties#num#price#adjust_fee#total_fee$";
+-- '' once stored, else why not.
+create procedure p_TB_DD_ADD
+    @mjzh nvarchar(100),
+    @lydh nvarchar(50),
+    @zfbjyh nvarchar(100),
+    @paymoney nvarchar(20),
+    @yc_wlfy nvarchar(20),
+    @yumi nvarchar(200),
+    @ypsssz nvarchar(4000),
+    @bz nvarchar(1000),
+    @dp_guid nvarchar(50),
+    @yumi1 nvarchar(200),
+    @hefee1 nvarchar(1000),
+    @mjbz nvarchar(4000),
+    @yhxydd nvarchar(1000),
+    @status_taobao nvarchar(50),
+    @paydate nvarchar(50),
+    @iSign int,
+    @hefee nvarchar(20),
+    @wzmc nvarchar(200)
+as
+begin
+    set nocount on
+    declare @dd uniqueidentifier, @line nvarchar(4000), @i int
+    declare @iid nvarchar(50), @props nvarchar(500), @num nvarchar(20), @price nvarchar(20), @adjust nvarchar(20)
+    if exists (select 1 from dd where LYDH = @lydh)
+    begin
+        select concat(N'订单已存在:', @lydh)
+        return
+    end
+    set @dd = newid()
+    insert into dd (guid, DP_GUID, LYDH, HYMC, ZFBZH, ZFJE, WLFY, YUMI, bz, TCMC, YMLY, YMNR, MJLY, XDRQ, FKRQ, HDFK, FWF, WZMC)
+    values (@dd, @dp_guid, @lydh, @mjzh, @zfbjyh, @paymoney, @yc_wlfy, @yumi, @bz, @yumi1, @hefee1, @mjbz, @yhxydd, @status_taobao, @paydate, @iSign, @hefee, @wzmc)
+    while charindex('$', @ypsssz) > 0
+    begin
+        set @i = charindex('$', @ypsssz)
+        set @line = substring(@ypsssz, 1, @i - 1)
+        set @ypsssz = substring(@ypsssz, @i + 1, 4000)
+        set @i = charindex('#', @line)
+        set @iid = substring(@line, 1, @i - 1)
+        set @line = substring(@line, @i + 1, 4000)
+        set @i = charindex('#', @line)
+        set @props = substring(@line, 1, @i - 1)
+        set @line = substring(@line, @i + 1, 4000)
+        set @i = charindex('#', @line)
+        set @num = substring(@line, 1, @i - 1)
+        set @line = substring(@line, @i + 1, 4000)
+        set @i = charindex('#', @line)
+        set @price = substring(@line, 1, @i - 1)
+        set @line = substring(@line, @i + 1, 4000)
+        set @i = charindex('#', @line)
+        set @adjust = substring(@line, 1, @i - 1)
+        set @line = substring(@line, @i + 1, 4000)
+        insert into dd_mx (guid, dd_guid, iid, sku_properties, num, price, adjust_fee, total_fee)
+        values (newid(), @dd, @iid, @props, @num, @price, @adjust, @line)
+    end
+    select ''
+end
+GO
+
+-- The same for version 2.0, with lines "iid#sku_id#num#price#adjust_fee#total_fee#title#sku_properties$".
+create procedure p_TB_DD_ADD_20
+    @tbnick nvarchar(100),
+    @tbnum nvarchar(50),
+    @alipay nvarchar(100),
+    @zfje nvarchar(20),
+    @wlfy nvarchar(20),
+    @yumi nvarchar(200),
+    @orders nvarchar(4000),
+    @memo3 nvarchar(1000),
+    @dp_guid nvarchar(50),
+    @item_meal_name_page nvarchar(200),
+    @tbmsg nvarchar(1000),
+    @memo1 nvarchar(4000),
+    @memo_buyer nvarchar(1000),
+    @created nvarchar(50),
+    @payment_date nvarchar(50),
+    @pay_type int,
+    @cod nvarchar(20),
+    @item_meal_name nvarchar(200)
+as
+begin
+    set nocount on
+    declare @dd uniqueidentifier, @line nvarchar(4000), @i int
+    declare @iid nvarchar(50), @sku_id nvarchar(50), @num nvarchar(20), @price nvarchar(20), @adjust nvarchar(20), @total nvarchar(20), @title nvarchar(200)
+    if exists (select 1 from dd where LYDH = @tbnum)
+    begin
+        select concat(N'订单已存在:', @tbnum)
+        return
+    end
+    set @dd = newid()
+    insert into dd (guid, DP_GUID, LYDH, HYMC, ZFBZH, ZFJE, WLFY, YUMI, bz, TCMC, YMLY, YMNR, MJLY, XDRQ, FKRQ, HDFK, FWF, WZMC)
+    values (@dd, @dp_guid, @tbnum, @tbnick, @alipay, @zfje, @wlfy, @yumi, @memo3, @item_meal_name_page, @tbmsg, @memo1, @memo_buyer, @created, @payment_date, @pay_type, @cod, @item_meal_name)
+    while charindex('$', @orders) > 0
+    begin
+        set @i = charindex('$', @orders)
+        set @line = substring(@orders, 1, @i - 1)
+        set @orders = substring(@orders, @i + 1, 4000)
+        set @i = charindex('#', @line)
+        set @iid = substring(@line, 1, @i - 1)
+        set @line = substring(@line, @i + 1, 4000)
+        set @i = charindex('#', @line)
+        set @sku_id = substring(@line, 1, @i - 1)
+        set @line = substring(@line, @i + 1, 4000)
+        set @i = charindex('#', @line)
+        set @num = substring(@line, 1, @i - 1)
+        set @line = substring(@line, @i + 1, 4000)
+        set @i = charindex('#', @line)
+        set @price = substring(@line, 1, @i - 1)
+        set @line = substring(@line, @i + 1, 4000)
+        set @i = charindex('#', @line)
+        set @adjust = substring(@line, 1, @i - 1)
+        set @line = substring(@line, @i + 1, 4000)
+        set @i = charindex('#', @line)
+        set @total = substring(@line, 1, @i - 1)
+        set @line = substring(@line, @i + 1, 4000)
+        set @i = charindex('#', @line)
+        set @title = substring(@line, 1, @i - 1)
+        set @line = substring(@line, @i + 1, 4000)
+        insert into dd_mx (guid, dd_guid, iid, sku_id, sku_properties, title, num, price, adjust_fee, total_fee)
+        values (newid(), @dd, @iid, @sku_id, @line, @title, @num, @price, @adjust, @total)
+    end
+    select ''
+end
+GO

@@ -63,6 +63,12 @@ namespace TaobaoPlatform
                     return Listing(false);
                 case "taobao.item.sku.add":
                     return SkuAdd();
+                case "taobao.item.sku.get":
+                    return SkuGet();
+                case "taobao.trades.sold.get":
+                    return TradesSold();
+                case "taobao.trade.get":
+                    return Rsp("trade", new[] { Trade(data, Required("tid"), Session()) });
                 default:
                     throw new ApiException("1003", "Invalid method: " + method);
             }
@@ -201,6 +207,47 @@ namespace TaobaoPlatform
                 new XElement("sku_id", (string)sku.Attribute("sku_id")), new XElement("modified", Now())));
         }
 
+        private XElement SkuGet()
+        {
+            Session();
+            string skuId = Required("sku_id");
+            XElement sku = data.Elements("item").Where(i => query["nick"] == null || Is(i, "nick", query["nick"]))
+                .SelectMany(i => i.Elements("sku")).FirstOrDefault(k => Is(k, "sku_id", skuId));
+            if (sku == null) throw new ApiException("560", "Item service unavailable:SKU不存在 " + skuId);
+            XElement row = new XElement(sku);
+            row.SetAttributeValue("iid", (string)sku.Parent.Attribute("iid"));
+            return Rsp("sku", new[] { row });
+        }
+
+        /// <summary>
+        /// The seller's trades created from start_created to end_created in a status, paged, with
+        /// totalResults. The status 申请退款 (refund asked for) means refund_status WAIT_SELLER_AGREE.
+        /// </summary>
+        private XElement TradesSold()
+        {
+            string seller = Session();
+            string status = query["status"] ?? "";
+            DateTime start = query["start_created"] == null ? DateTime.MinValue : DateTime.Parse(query["start_created"]);
+            DateTime end = query["end_created"] == null ? DateTime.MaxValue : DateTime.Parse(query["end_created"]);
+            List<XElement> trades = data.Elements("trade").Where(t => Is(t, "seller_nick", seller)
+                && DateTime.Parse((string)t.Attribute("created")) >= start && DateTime.Parse((string)t.Attribute("created")) <= end
+                && (status == "" || (status == "申请退款" ? Is(t, "refund_status", "WAIT_SELLER_AGREE") : Is(t, "status", status))))
+                .OrderBy(t => (string)t.Attribute("created")).ToList();
+            int pageNo = Math.Max(int.Parse(query["page_no"] ?? "1"), 1);
+            int pageSize = Math.Max(int.Parse(query["page_size"] ?? "40"), 1);
+            XElement rsp = Rsp("trade", trades.Skip((pageNo - 1) * pageSize).Take(pageSize));
+            rsp.AddFirst(new XElement("totalResults", trades.Count));
+            return rsp;
+        }
+
+        /// <summary>The seller's trade tid.</summary>
+        public static XElement Trade(XElement data, string tid, string seller)
+        {
+            XElement trade = data.Elements("trade").FirstOrDefault(t => Is(t, "tid", tid) && Is(t, "seller_nick", seller));
+            if (trade == null) throw new ApiException("570", "Trade service unavailable:交易不存在 " + tid);
+            return trade;
+        }
+
         private static bool Is(XElement e, string attribute, string value)
         {
             return string.Equals((string)e.Attribute(attribute), value, StringComparison.Ordinal);
@@ -246,8 +293,14 @@ namespace TaobaoPlatform
             foreach (IGrouping<string, XElement> children in row.Elements().GroupBy(c => c.Name.LocalName))
                 if (fields == null || names.Any(f => f == children.Key || f.StartsWith(children.Key + ".")))
                     foreach (XElement child in children)
-                        e.Add(new XElement(children.Key, child.Attributes().Select(a => new XElement(a.Name.LocalName, a.Value)), child.Elements()));
+                        e.Add(Elements(child));
             return e;
+        }
+
+        /// <summary>A data element with its attributes, and those of its children, as elements.</summary>
+        private static XElement Elements(XElement data)
+        {
+            return new XElement(data.Name, data.Attributes().Select(a => new XElement(a.Name.LocalName, a.Value)), data.Elements().Select(Elements));
         }
     }
 }

@@ -108,6 +108,7 @@ namespace TaobaoPlatform
                     else if (page == "login.taobao.com/member/login.jhtml") SignIn(query, request, response);
                     else if (page == "login.taobao.com/sip/session") BindSession(query, request, response);
                     else if (page == "my.taobao.com/mytaobao/home/my_taobao.jhtml") Home(request, response);
+                    else if (page == "trade.taobao.com/trade/detail/trade_item_detail.htm") TradeDetail(query, request, response);
                     else Html(response, 404, "<html><body>404 Not Found</body></html>");
                 }
             }
@@ -192,6 +193,39 @@ namespace TaobaoPlatform
                 return;
             }
             Html(response, 200, "<html><body><div class=\"greeting\">" + HttpUtility.HtmlEncode(nick) + "，" + Greeting + "</div></body></html>");
+        }
+
+        /// <summary>
+        /// The trade detail page for its signed-in seller: J_TabView holds the buyer message, the
+        /// package, the freight (卖家包邮 when the seller pays it) and, for cash on delivery, the icon and fee.
+        /// </summary>
+        private void TradeDetail(NameValueCollection query, HttpListenerRequest request, HttpListenerResponse response)
+        {
+            string nick = Account(request);
+            if (nick == null)
+            {
+                Redirect(response, "http://login.taobao.com/member/login.jhtml");
+                return;
+            }
+            XElement trade;
+            try
+            {
+                trade = Api.Trade(data, query["biz_order_id"], nick);
+            }
+            catch (ApiException e)
+            {
+                Html(response, 200, "<html><body><p class=\"error\">" + HttpUtility.HtmlEncode(e.Message) + "</p></body></html>");
+                return;
+            }
+            Func<string, string> text = name => HttpUtility.HtmlEncode((string)trade.Attribute(name) ?? "");
+            StringBuilder html = new StringBuilder("<html><body><div id=\"J_TabView\">");
+            html.Append("<dl><dt>买家留言：</dt><dd class=\"buyer-msg\">" + text("buyer_message") + "</dd></dl>");
+            html.Append("<p>套餐：" + text("package_name") + "；</p>");
+            html.Append("<p>运费：<em class=\"post-fee\">" + text("post_fee") + "</em>元" + ((string)trade.Attribute("seller_pays_shipping") == "true" ? "（卖家包邮）" : "") + "</p>");
+            if ((string)trade.Attribute("cod") == "true")
+                html.Append("<p>货到付款 <img src=\"http://img.taobao.com/tps/cod-icon.png\" />(含服务费:" + text("cod_fee") + ")</p>");
+            html.Append("</div></body></html>");
+            Html(response, 200, html.ToString());
         }
 
         /// <summary>The SIP session page: binds sip_sessionid to the account signed in in this browser.</summary>
