@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Configuration;
+using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
 using NORNETO.Framework.Data;
@@ -12,6 +13,14 @@ namespace NORNETO.Products.ERP.BLL
         public static string ConnectionString
         {
             get { return ConfigurationManager.ConnectionStrings["EC-ERP"].ConnectionString; }
+        }
+
+        /// <summary>The guids of the view's rows that meet the criteria.</summary>
+        public static List<string> Guids(string view, List<QueryCriteria> criteria)
+        {
+            List<SqlParameter> parms = new List<SqlParameter>();
+            DataSet ds = SqlHelper.ExecuteDataset(ConnectionString, CommandType.Text, "select guid from " + view + Where(criteria, parms), parms.ToArray());
+            return ds.Tables[0].Rows.Cast<DataRow>().Select(row => row["guid"].ToString()).ToList();
         }
 
         /// <summary>Equal: field = value; In: field in the comma-separated values; Like: field contains value.</summary>

@@ -86,10 +86,16 @@ namespace TaobaoPlatform
             Session();
             List<XElement> items = data.Elements("item").Where(i => Is(i, "nick", seller) && Is(i, "approve_status", approveStatus))
                 .OrderBy(i => (long)i.Attribute("iid")).ToList();
+            return Paged("item", items);
+        }
+
+        /// <summary>The page of rows that page_no and page_size ask for, after totalResults.</summary>
+        private XElement Paged(string name, List<XElement> rows)
+        {
             int pageNo = Math.Max(int.Parse(query["page_no"] ?? "1"), 1);
             int pageSize = Math.Max(int.Parse(query["page_size"] ?? "40"), 1);
-            XElement rsp = Rsp("item", items.Skip((pageNo - 1) * pageSize).Take(pageSize));
-            rsp.AddFirst(new XElement("totalResults", items.Count));
+            XElement rsp = Rsp(name, rows.Skip((pageNo - 1) * pageSize).Take(pageSize));
+            rsp.AddFirst(new XElement("totalResults", rows.Count));
             return rsp;
         }
 
@@ -233,11 +239,7 @@ namespace TaobaoPlatform
                 && DateTime.Parse((string)t.Attribute("created")) >= start && DateTime.Parse((string)t.Attribute("created")) <= end
                 && (status == "" || (status == "申请退款" ? Is(t, "refund_status", "WAIT_SELLER_AGREE") : Is(t, "status", status))))
                 .OrderBy(t => (string)t.Attribute("created")).ToList();
-            int pageNo = Math.Max(int.Parse(query["page_no"] ?? "1"), 1);
-            int pageSize = Math.Max(int.Parse(query["page_size"] ?? "40"), 1);
-            XElement rsp = Rsp("trade", trades.Skip((pageNo - 1) * pageSize).Take(pageSize));
-            rsp.AddFirst(new XElement("totalResults", trades.Count));
-            return rsp;
+            return Paged("trade", trades);
         }
 
         /// <summary>The seller's trade tid.</summary>
