@@ -157,7 +157,7 @@ namespace NORNETO.Products.ERP.TAOBAO
                                             // The buyer's message, fees, package name and COD flag
                                             // come from the order web page, not from the API. The
                                             // browser must finish loading first, which is what
-                                            // doEvents waits for.
+                                            // BaseEngine.DoEvents waits for.
                                             CurrentWB = new TaobaoWebBrowser();
                                             CurrentWB.CustomerNavigate("http://trade.taobao.com/trade/detail/trade_item_detail.htm?biz_order_id=" + tbnum);
                                             ApiEngine.BaseEngine.DoEvents(CurrentWB);

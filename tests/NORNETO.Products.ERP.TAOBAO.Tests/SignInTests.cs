@@ -91,7 +91,7 @@ namespace NORNETO.Products.ERP.TAOBAO.Tests
             var server = Platform.Server;
             string page = new HttpServer().GetResponse("http://login.taobao.com/member/login.jhtml");
             Assert.Contains("淘宝网 - 会员登录", page);
-            Assert.Equal("", new HttpServer().GetResponse("http://127.0.0.1:1/nothing"));
+            Assert.Equal("", new HttpServer().GetResponse("http://www.taobao.com/no-such-page.htm"));
         }
 
         [Fact]
