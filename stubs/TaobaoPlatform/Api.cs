@@ -82,8 +82,8 @@ namespace TaobaoPlatform
         /// <summary>The seller's items in one state, paged by page_no and page_size, with totalResults.</summary>
         private XElement Items(string approveStatus)
         {
-            string seller = query["nicks"] ?? Session();
-            Session();
+            string account = Session();
+            string seller = query["nicks"] ?? account;
             List<XElement> items = data.Elements("item").Where(i => Is(i, "nick", seller) && Is(i, "approve_status", approveStatus))
                 .OrderBy(i => (long)i.Attribute("iid")).ToList();
             return Paged("item", items);

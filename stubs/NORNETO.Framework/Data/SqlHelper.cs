@@ -188,11 +188,7 @@ namespace NORNETO.Framework.Data
             else if (s is SetVariableStatement)
             {
                 SetVariableStatement set = (SetVariableStatement)s;
-                string key = Key(set.Variable.Name);
-                object value = Eval(set.Expression, scope);
-                if (set.AssignmentKind == AssignmentKind.AddEquals)
-                    value = Scalar("select @__a + @__b", new Dictionary<string, object> { { "@__a", Get(scope, key) }, { "@__b", value } });
-                Assign(scope, key, value);
+                Assign(scope, Key(set.Variable.Name), Eval(set.Expression, scope));
             }
             else if (s is IfStatement)
             {
