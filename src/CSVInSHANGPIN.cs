@@ -13,9 +13,9 @@ namespace NORNETO.Products.ERP.TAOBAO
     public class CSVInSHANGPIN
     {
         /// <summary>
-        /// Returns the number of rows for which insertdata returned false; rows that were accepted
-        /// are not counted. An exception on any row stops the import and returns the count reached
-        /// so far.
+        /// Returns the number of rows for which insertdata returned false or that threw; rows that
+        /// were accepted are not counted, and a failing row does not stop the rows after it. -1 when
+        /// the file cannot be read.
         /// </summary>
         public int CSV_InsertSHANGPIN(string sFile)
         {
@@ -28,57 +28,65 @@ namespace NORNETO.Products.ERP.TAOBAO
                 try
                 {
                     DataTable myTable = jxcDataset.Tables[0];
+                    // Pictures are looked up in the images folder beside the file.
+                    string imageFolder = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(sFile)), "images");
                     for (int i = 0; i < myTable.Rows.Count; i++)
                     {
-                        string spmc = myTable.Rows[i]["宝贝名称"].ToString();  //宝贝名称
-                        string baoBeiLM = myTable.Rows[i]["宝贝类目"].ToString();  //宝贝类目
-                        string dianPuLM = myTable.Rows[i]["店铺类目"].ToString();  //店铺类目
-                        string xinJiuDC = myTable.Rows[i]["新旧程度"].ToString();  //新旧程度
-                        string sheng = myTable.Rows[i]["省"].ToString();  //省
-                        string shi = myTable.Rows[i]["城市"].ToString();  //城市
-                        string chuShouFS = myTable.Rows[i]["出售方式"].ToString();  //出售方式
-                        string price = myTable.Rows[i]["宝贝价格"].ToString();  //宝贝价格
-                        string num = myTable.Rows[i]["宝贝数量"].ToString();  //宝贝数量
-                        string youXQ = myTable.Rows[i]["有效期"].ToString();  //有效期
-                        string yunFCD = myTable.Rows[i]["运费承担"].ToString();  //运费承担
-                        string yingBao = myTable.Rows[i]["平邮"].ToString();  //平邮
-                        string kuaiDi = myTable.Rows[i]["快递"].ToString();  //快递
-                        string EMS = myTable.Rows[i]["EMS"].ToString();  //EMS
-                        string FaPiao = myTable.Rows[i]["发票"].ToString();  //发票
-                        string baoXiu = myTable.Rows[i]["保修"].ToString();  //保修
-                        string zidongChongFa = myTable.Rows[i]["自动重发"].ToString();  //自动重发
-                        string chuChuangTuiJian = myTable.Rows[i]["橱窗推荐"].ToString();  //橱窗推荐
-                        string baoBeiMS = myTable.Rows[i]["宝贝描述"].ToString();  //宝贝描述
-
-                        string baoBeiSX = myTable.Rows[i]["宝贝属性"].ToString();  //宝贝属性
-                        string XSSXZH = myTable.Rows[i]["销售属性组合"].ToString();  //销售属性组合
-                        string XTP = myTable.Rows[i]["新图片"].ToString();  //新图片
-                        // These two columns are read but the values are discarded. A missing
-                        // column still throws, which ends the import.
-                        myTable.Rows[i]["用户输入ID串"].ToString();  //用户输入ID串
-                        myTable.Rows[i]["用户输入名-值对"].ToString();  //用户输入名-值对
-                        string spdm2 = myTable.Rows[i]["商家编码"].ToString();  //商品编码
-
-                        //XTP="def4e730e43_W_T.jpg:0"
-                        string sjbh = XTP.Substring(0, XTP.IndexOf(":"));
-                        byte[] xts = null;
-                        // Pictures are loaded only from this fixed folder. When no file matches,
-                        // images is passed as null.
-                        if (File.Exists(@"C:\Documents and Settings\User\桌面\长袖衬衫\images\" + sjbh + ".jpg"))
+                        try
                         {
-                            MemoryStream ms = new MemoryStream();
-                            System.Drawing.Image myImage = System.Drawing.Image.FromFile(@"C:\Documents and Settings\User\桌面\长袖衬衫\images\" + sjbh + ".jpg");
-                            myImage.Save(ms, System.Drawing.Imaging.ImageFormat.Jpeg);
-                            xts = ms.ToArray();
+                            string spmc = myTable.Rows[i]["宝贝名称"].ToString();  //宝贝名称
+                            string baoBeiLM = myTable.Rows[i]["宝贝类目"].ToString();  //宝贝类目
+                            string dianPuLM = myTable.Rows[i]["店铺类目"].ToString();  //店铺类目
+                            string xinJiuDC = myTable.Rows[i]["新旧程度"].ToString();  //新旧程度
+                            string sheng = myTable.Rows[i]["省"].ToString();  //省
+                            string shi = myTable.Rows[i]["城市"].ToString();  //城市
+                            string chuShouFS = myTable.Rows[i]["出售方式"].ToString();  //出售方式
+                            string price = myTable.Rows[i]["宝贝价格"].ToString();  //宝贝价格
+                            string num = myTable.Rows[i]["宝贝数量"].ToString();  //宝贝数量
+                            string youXQ = myTable.Rows[i]["有效期"].ToString();  //有效期
+                            string yunFCD = myTable.Rows[i]["运费承担"].ToString();  //运费承担
+                            string yingBao = myTable.Rows[i]["平邮"].ToString();  //平邮
+                            string kuaiDi = myTable.Rows[i]["快递"].ToString();  //快递
+                            string EMS = myTable.Rows[i]["EMS"].ToString();  //EMS
+                            string FaPiao = myTable.Rows[i]["发票"].ToString();  //发票
+                            string baoXiu = myTable.Rows[i]["保修"].ToString();  //保修
+                            string zidongChongFa = myTable.Rows[i]["自动重发"].ToString();  //自动重发
+                            string chuChuangTuiJian = myTable.Rows[i]["橱窗推荐"].ToString();  //橱窗推荐
+                            string baoBeiMS = myTable.Rows[i]["宝贝描述"].ToString();  //宝贝描述
 
-                            ms.Dispose();
-                            ms.Close();
-                            myImage.Dispose();
+                            string baoBeiSX = myTable.Rows[i]["宝贝属性"].ToString();  //宝贝属性
+                            string XSSXZH = myTable.Rows[i]["销售属性组合"].ToString();  //销售属性组合
+                            string XTP = myTable.Rows[i]["新图片"].ToString();  //新图片
+                            // These two columns are read but the values are discarded. A missing
+                            // column still throws, which counts the row as failed.
+                            myTable.Rows[i]["用户输入ID串"].ToString();  //用户输入ID串
+                            myTable.Rows[i]["用户输入名-值对"].ToString();  //用户输入名-值对
+                            string spdm2 = myTable.Rows[i]["商家编码"].ToString();  //商品编码
+
+                            //XTP="def4e730e43_W_T.jpg:0"
+                            string sjbh = XTP.Split(':')[0];
+                            byte[] xts = null;
+                            // When no file matches, images is passed as null.
+                            if (File.Exists(Path.Combine(imageFolder, sjbh + ".jpg")))
+                            {
+                                MemoryStream ms = new MemoryStream();
+                                System.Drawing.Image myImage = System.Drawing.Image.FromFile(Path.Combine(imageFolder, sjbh + ".jpg"));
+                                myImage.Save(ms, System.Drawing.Imaging.ImageFormat.Jpeg);
+                                xts = ms.ToArray();
+
+                                ms.Dispose();
+                                ms.Close();
+                                myImage.Dispose();
+                            }
+                            // The arguments are passed by position, so spdm2 lands in the sjbh
+                            // parameter (@spdm) and spmc lands in spdm2 (@spdm2).
+                            if (!insertdata(spdm2, spmc, baoBeiLM, dianPuLM, xinJiuDC, sheng, shi, chuShouFS, price, num, youXQ, yunFCD, yingBao, kuaiDi,
+                                EMS, FaPiao, baoXiu, zidongChongFa, chuChuangTuiJian, baoBeiMS, baoBeiSX, XSSXZH, xts))
+                            {
+                                results++;
+                            }
                         }
-                        // The arguments are passed by position, so spdm2 lands in the sjbh
-                        // parameter (@spdm) and spmc lands in spdm2 (@spdm2).
-                        if (!insertdata(spdm2, spmc, baoBeiLM, dianPuLM, xinJiuDC, sheng, shi, chuShouFS, price, num, youXQ, yunFCD, yingBao, kuaiDi,
-                            EMS, FaPiao, baoXiu, zidongChongFa, chuChuangTuiJian, baoBeiMS, baoBeiSX, XSSXZH, xts))
+                        catch
                         {
                             results++;
                         }
@@ -90,7 +98,7 @@ namespace NORNETO.Products.ERP.TAOBAO
                     return results;
                 }
             }
-            return results;
+            return -1;
         }
         /// <summary>
         /// The file type is chosen by extension, XLS or CSV, case-insensitively. Any other

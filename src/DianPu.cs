@@ -179,13 +179,13 @@ namespace NORNETO.Products.ERP.TAOBAO
             string url = DownDPSPFL_URL();
             System.Xml.XmlDocument xmldoc = new System.Xml.XmlDocument();
             object html = GetHtml(url);
-            // If the response is null, or has no seller_cat nodes, the delete is skipped. An empty
-            // node list still runs the delete and leaves the shop with no categories.
+            // If the response is null, or has no seller_cat nodes (an error response), the delete is
+            // skipped and the stored categories stay.
             if (html != null)
             {
                 xmldoc.LoadXml(html.ToString());
                 XmlNodeList mylist = xmldoc.SelectNodes("rsp/seller_cat");
-                if (mylist != null)
+                if (mylist.Count > 0)
                 {
                     string cid;
                     string parent_cid;

@@ -68,9 +68,9 @@ namespace NORNETO.Products.ERP.TAOBAO
                             };
                                                 SqlHelper.ExecuteNonQuery(sqlconnstr, CommandType.StoredProcedure, "p_TB_SHANGPIN_UPLOAD_SUC", prams);
                                             }
-                                            catch (Exception)
+                                            catch (Exception ex)
                                             {
-
+                                                res = res + ex.Message + "\r\n";
                                             }
 
 
@@ -662,7 +662,7 @@ new SqlParameter("@SXJ","XJ"),
                                 }
                             }
 
-                            res = insertSP(dp_guid, sp_guid_list, 1, statusProcess);
+                            res = res + insertSP(dp_guid, sp_guid_list, 1, statusProcess);
 
                         }
                     }
@@ -741,7 +741,7 @@ new SqlParameter("@SXJ","XJ"),
                                 }
                             }
 
-                            res = insertSP(dp_guid, sp_guid_list, 0, statusProcess);
+                            res = res + insertSP(dp_guid, sp_guid_list, 0, statusProcess);
 
                         }
                     }
@@ -884,11 +884,12 @@ new SqlParameter("@SXJ","XJ"),
                             }
                             catch
                             {
+                                res = res + "【" + s + "】";
                             }
                         }
                         else
                         {
-                            res = "请检查宝贝编号:" + s;
+                            res = res + "请检查宝贝编号:" + s;
                         }
                     }
                 }
@@ -1235,6 +1236,7 @@ new SqlParameter("@SXJ","XJ"),
             sl.Add("page_no", "1");
             sl.Add("page_size", "1");
             sl.Add("nicks", Base.nick);
+            if (!string.IsNullOrEmpty(q)) sl.Add("q", q);
             sl.Add("sip_apiname", apiname);
             sl.Add("sip_appkey", appkey);
             sl.Add("sip_sessionid", sessionid);
@@ -1245,7 +1247,7 @@ new SqlParameter("@SXJ","XJ"),
             apiname = HttpUtility.UrlEncode(apiname);
             timestamp = HttpUtility.UrlEncode(timestamp);
             sessionid = HttpUtility.UrlEncode(sessionid);
-            string url = "http://sip.alisoft.com/sip/rest?fields=iid&page_no=1&page_size=1&nicks=" + nick + "&sip_apiname=" + apiname + "&sip_appkey=" + appkey + "&sip_sessionid=" + sessionid + "&sip_timestamp=" + timestamp + "&v=1.0&sip_sign=" + sign;
+            string url = "http://sip.alisoft.com/sip/rest?fields=iid&page_no=1&page_size=1&nicks=" + nick + (string.IsNullOrEmpty(q) ? "" : "&q=" + HttpUtility.UrlEncode(q)) + "&sip_apiname=" + apiname + "&sip_appkey=" + appkey + "&sip_sessionid=" + sessionid + "&sip_timestamp=" + timestamp + "&v=1.0&sip_sign=" + sign;
 
 
             try
@@ -1317,6 +1319,7 @@ new SqlParameter("@SXJ","XJ"),
             sl.Add("page_no", page_no);
             sl.Add("page_size", "100");
             sl.Add("nicks", Base.nick);
+            if (!string.IsNullOrEmpty(q)) sl.Add("q", q);
             sl.Add("sip_apiname", apiname);
             sl.Add("sip_appkey", appkey);
             sl.Add("sip_sessionid", sessionid);
@@ -1327,7 +1330,7 @@ new SqlParameter("@SXJ","XJ"),
             apiname = HttpUtility.UrlEncode(apiname);
             timestamp = HttpUtility.UrlEncode(timestamp);
             sessionid = HttpUtility.UrlEncode(sessionid);
-            string url = "http://sip.alisoft.com/sip/rest?fields=" + fs + "&page_no=" + page_no + "&page_size=100&nicks=" + nick + "&sip_apiname=" + apiname + "&sip_appkey=" + appkey + "&sip_sessionid=" + sessionid + "&sip_timestamp=" + timestamp + "&v=1.0&sip_sign=" + sign;
+            string url = "http://sip.alisoft.com/sip/rest?fields=" + fs + "&page_no=" + page_no + "&page_size=100&nicks=" + nick + (string.IsNullOrEmpty(q) ? "" : "&q=" + HttpUtility.UrlEncode(q)) + "&sip_apiname=" + apiname + "&sip_appkey=" + appkey + "&sip_sessionid=" + sessionid + "&sip_timestamp=" + timestamp + "&v=1.0&sip_sign=" + sign;
 
             try
             {

@@ -79,12 +79,13 @@ namespace TaobaoPlatform
             return DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
         }
 
-        /// <summary>The seller's items in one state, paged by page_no and page_size, with totalResults.</summary>
+        /// <summary>The seller's items in one state, whose title holds q where one is named, paged by page_no and page_size, with totalResults.</summary>
         private XElement Items(string approveStatus)
         {
             string account = Session();
             string seller = query["nicks"] ?? account;
-            List<XElement> items = data.Elements("item").Where(i => Is(i, "nick", seller) && Is(i, "approve_status", approveStatus))
+            string q = query["q"] ?? "";
+            List<XElement> items = data.Elements("item").Where(i => Is(i, "nick", seller) && Is(i, "approve_status", approveStatus) && ((string)i.Attribute("title") ?? "").Contains(q))
                 .OrderBy(i => (long)i.Attribute("iid")).ToList();
             return Paged("item", items);
         }

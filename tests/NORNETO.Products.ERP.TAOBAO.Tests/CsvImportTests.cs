@@ -30,6 +30,9 @@ namespace NORNETO.Products.ERP.TAOBAO.Tests
             Assert.Equal("杭州", rows.Rows[0]["location_city"]);
             Assert.Equal("20000:3275069", rows.Rows[0]["props"]);
             Assert.Equal(new byte[] { 0xFF, 0xD8, 1, 2 }, rows.Rows[0]["images"]);
+
+            // A file that cannot be read is told apart from a file whose rows all went in.
+            Assert.Equal(-1, new CSVInSHANGPIN().CSV_InsertSHANGPIN("no-such-file.csv"));
         }
 
         [Fact]

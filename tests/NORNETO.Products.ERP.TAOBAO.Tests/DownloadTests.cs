@@ -44,6 +44,12 @@ namespace NORNETO.Products.ERP.TAOBAO.Tests
             Assert.Equal("长袖衬衫", rows[0]["name"]);
             Assert.Equal("http://img.taobao.com/c/1001.jpg", rows[0]["pic_url"]);
             Assert.Equal("1001", rows[2]["parent_cid"]);
+
+            // An error answer (here the call limit) leaves the stored categories as they are.
+            Platform.Server.CallsPerSecond = 0;
+            Assert.Equal(new[] { "true", "" }, new DianPu().taobao_sellercats_list_get(shop));
+            Platform.Server.CallsPerSecond = 100;
+            Assert.Equal(3, Count("select 1 from TB_DPSPFL where dp_guid=@dp_guid", shop));
         }
 
         [Fact]

@@ -139,6 +139,9 @@ namespace NORNETO.Products.ERP.TAOBAO.Tests
             Assert.Equal(3, new ShangPin().taobao_items_count("", ""));
             Assert.Equal(1, new ShangPin().taobao_items_count("", "instock"));
             Assert.Equal(new[] { "100001", "100002", "100003" }, new ShangPin().taobao_items_list("1", "", "").Select(n => n.SelectSingleNode("iid").InnerText).ToArray());
+            // A keyword narrows both to the items whose title holds it.
+            Assert.Equal(1, new ShangPin().taobao_items_count("雅戈尔", ""));
+            Assert.Equal(new[] { "100001" }, new ShangPin().taobao_items_list("1", "雅戈尔", "").Select(n => n.SelectSingleNode("iid").InnerText).ToArray());
             var item = new ShangPin().taobao_item_get("100001");
             Assert.Equal("SJ-101", item.SelectSingleNode("rsp/item/outer_id").InnerText);
             Assert.Equal(2, item.SelectNodes("rsp/item/sku").Count);
