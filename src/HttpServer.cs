@@ -50,9 +50,9 @@ namespace NORNETO.Products.ERP.TAOBAO
                                 str1 = resuStr;
                                 return str1;
                             }
-                            // The charset must be followed by a quote, so a header like
-                            // charset=utf-8 with no quote after it is not matched.
-                            Regex webChareSetRe = new Regex("charset=(?<charset>[\\s\\S]*?)[\"|']");
+                            // The charset name is what follows charset=, with or without quotes
+                            // around it: charset=utf-8, charset="utf-8" or charset='gbk'.
+                            Regex webChareSetRe = new Regex("charset=[\"']?(?<charset>[\\w\\-]+)");
                             Match webChareSetMatch = webChareSetRe.Match(resuStr.ToLower());
                             characterSet = webChareSetMatch.Groups["charset"].ToString();
                             // No declared charset or gb2312 keeps the first decode and skips

@@ -18,8 +18,7 @@ public class ParseHtml
     /// <returns>处理后的html</returns>
     public static string GetContent(string html, string startStr, string endStr)
     {
-        // startStr must occur in the text and endStr must occur after it. If endStr is missing,
-        // endIndex is -1 and Substring throws.
+        // startStr must occur in the text and endStr must occur after it; else the result is "Null".
         int startIndex = html.IndexOf(startStr);
         if (startIndex != -1)
         {
@@ -27,6 +26,7 @@ public class ParseHtml
             // with "[" and "]" gives "b".
             int newstartIndex = startIndex + startStr.Length;
             int endIndex = html.IndexOf(endStr, newstartIndex);
+            if (endIndex == -1) return "Null";
 
             string htmlStr = html.Substring(newstartIndex, endIndex - newstartIndex);
             return ParseHtml .StripHT(htmlStr) ;
@@ -46,6 +46,7 @@ public class ParseHtml
             // "a[b]c" with "[" and "]" gives "[b".
             int newstartIndex = startIndex;
             int endIndex = html.IndexOf(endStr, newstartIndex);
+            if (endIndex == -1) return "Null";
 
             string htmlStr = html.Substring(newstartIndex, endIndex - newstartIndex);
             return ParseHtml .StripHT(htmlStr) ;

@@ -65,8 +65,8 @@ namespace NORNETO.Products.ERP.TAOBAO.ApiEngine
             webBrowser.CustomerNavigate("http://my.taobao.com/mytaobao/home/my_taobao.jhtml");
             DoEvents(webBrowser);
             // The check passes only if the account home page body contains this fixed greeting
-            // text. Any other page or text counts as not signed in.
-            bool result = webBrowser.Document.Body.OuterText.Contains("小二在此恭候多时了");
+            // text. Any other page or text, or a page that has not loaded, counts as not signed in.
+            bool result = webBrowser.Document != null && webBrowser.Document.Body != null && webBrowser.Document.Body.OuterText.Contains("小二在此恭候多时了");
             webBrowser.Dispose();
             GC.Collect();
 
@@ -81,11 +81,16 @@ namespace NORNETO.Products.ERP.TAOBAO.ApiEngine
             }
 
             // Uses the caller's browser when one is given and leaves disposing it to the caller. A
-            // null argument creates a browser that this method never disposes.
+            // null argument creates a browser that is disposed once the sign-in is done.
             TaobaoWebBrowser webBrowser1 = webBrowser != null ? webBrowser : new TaobaoWebBrowser();
             string userName = shopInfo.nick;
             string pwd = System.Uri.EscapeDataString(CommonMethod.GetShopPwd(shopInfo.PWD));
-            if (TopLogin.Login(webBrowser1, userName, pwd))
+            bool signedIn = TopLogin.Login(webBrowser1, userName, pwd);
+            if (webBrowser == null)
+            {
+                webBrowser1.Dispose();
+            }
+            if (signedIn)
             {
                 LoginShop = shopInfo;
                 return true;
@@ -105,7 +110,7 @@ namespace NORNETO.Products.ERP.TAOBAO.ApiEngine
             webBrowser1.CustomerNavigate("http://my.taobao.com/mytaobao/home/my_taobao.jhtml");
 
             DoEvents(webBrowser1);
-            bool result = webBrowser1.Document.Body.OuterText.Contains("小二在此恭候多时了");
+            bool result = webBrowser1.Document != null && webBrowser1.Document.Body != null && webBrowser1.Document.Body.OuterText.Contains("小二在此恭候多时了");
             // Only the browser this method created is disposed. A browser the caller passed in
             // stays open.
             if (webBrowser == null)

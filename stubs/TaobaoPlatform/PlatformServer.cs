@@ -142,7 +142,7 @@ namespace TaobaoPlatform
 
         private static void Html(HttpListenerResponse response, int status, string html)
         {
-            html = html.Replace("<html>", "<html><head><meta http-equiv=\"Content-Type\" content=\"text/html; charset=utf-8\" /></head>");
+            html = html.Replace("<html>", "<html><head><meta charset=utf-8></head>");
             Send(response, status, "text/html; charset=utf-8", html);
         }
 
