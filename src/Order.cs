@@ -86,12 +86,13 @@ namespace NORNETO.Products.ERP.TAOBAO
                             System.Threading.Thread.Sleep(500);
                             try
                             {
+                                xml = new XmlDocument();
                                 xml.LoadXml(GetHtml(url).ToString());
                             }
                             catch
                             {
-                                // A failed page sets xml to null, and it stays null for the
-                                // remaining pages because LoadXml is then never reached again.
+                                // A failed page sets xml to null and is skipped; the next page
+                                // loads into a new document.
                                 xml = null;
                             }
                             if (xml != null)
@@ -130,14 +131,15 @@ namespace NORNETO.Products.ERP.TAOBAO
                                         {
                                             System.Threading.Thread.Sleep(500);
                                             doc1 = taobao_trade_get(lydh);
-                                            if (doc1 != null)
+                                            // An answer without the trade (an error) skips it.
+                                            if (doc1 != null && doc1.SelectSingleNode("rsp/trade") != null)
                                             {
                                                 string mjzh = doc1.SelectNodes("rsp/trade")[0].SelectSingleNode("buyer_nick") != null ? doc1.SelectNodes("rsp/trade")[0].SelectSingleNode("buyer_nick").InnerText : "";
                                                 string zfbjyh = doc1.SelectNodes("rsp/trade")[0].SelectSingleNode("alipay_no").InnerText;
                                                 string paymoney = doc1.SelectNodes("rsp/trade")[0].SelectSingleNode("payment").InnerText;
                                                 // A missing pay_time falls back to the local current
-                                                // time, in the machine's default format.
-                                                string paydate = doc1.SelectNodes("rsp/trade")[0].SelectSingleNode("pay_time") != null ? doc1.SelectNodes("rsp/trade")[0].SelectSingleNode("pay_time").InnerText : System.DateTime.Now.ToString();
+                                                // time, in the API's format.
+                                                string paydate = doc1.SelectNodes("rsp/trade")[0].SelectSingleNode("pay_time") != null ? doc1.SelectNodes("rsp/trade")[0].SelectSingleNode("pay_time").InnerText : System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
 
                                                 var yc_wlfy = "0";
                                                 string yumi = "";
@@ -244,10 +246,13 @@ namespace NORNETO.Products.ERP.TAOBAO
                                                                     XmlDocument xml2 = new XmlDocument();
                                                                     System.Threading.Thread.Sleep(500);
                                                                     xml2 = skuget(sku_id);
-                                                                    // If the SKU lookup fails, the line is skipped
-                                                                    // entirely and does not appear in ypsssz.
+                                                                    // If the SKU lookup fails, the trade is not
+                                                                    // saved, so a later run imports it whole.
                                                                     if (xml2 == null)
-                                                                        continue;
+                                                                    {
+                                                                        ypsssz = null;
+                                                                        break;
+                                                                    }
                                                                     if (xml2.SelectNodes("rsp/sku")[0] != null)
                                                                         spdmc2 = xml2.SelectNodes("rsp/sku")[0].SelectSingleNode("properties").InnerText;
                                                                     else
@@ -265,10 +270,14 @@ namespace NORNETO.Products.ERP.TAOBAO
                                                         }
                                                         // An empty return string means the order was added,
                                                         // and only then is it counted in the returned total.
-                                                        if (new DD().p_TB_DD_ADD(mjzh, lydh, zfbjyh, paymoney, yc_wlfy, yumi, ypsssz, bz, dp_guid, yumi1, hefee1, mjbz, yhxydd, status_taobao, paydate, iSign, hefee, wzmc) == "")//新增
+                                                        if (ypsssz != null && new DD().p_TB_DD_ADD(mjzh, lydh, zfbjyh, paymoney, yc_wlfy, yumi, ypsssz, bz, dp_guid, yumi1, hefee1, mjbz, yhxydd, status_taobao, paydate, iSign, hefee, wzmc) == "")//新增
                                                         {
                                                             sum = sum + 1;
                                                         }
+                                                    }
+                                                    else
+                                                    {
+                                                        CurrentWB.Dispose();
                                                     }
 
                                                 }
@@ -288,7 +297,7 @@ namespace NORNETO.Products.ERP.TAOBAO
         /// <summary>
         /// Marks existing ERP orders with warning text for trades in the given status. Only
         /// "WAIT_BUYER_PAY" and "申请退款" have any effect. The range is not clamped to the shop's
-        /// period here.
+        /// period here. Returns the number of orders newly marked.
         /// </summary>
         public int taobao_trades_warning_get(string dp_guid, DateTime start, DateTime end, string status)
         {
@@ -338,6 +347,7 @@ namespace NORNETO.Products.ERP.TAOBAO
                             System.Threading.Thread.Sleep(500);
                             try
                             {
+                                xml = new XmlDocument();
                                 xml.LoadXml(GetHtml(url).ToString());
                             }
                             catch
@@ -383,6 +393,7 @@ namespace NORNETO.Products.ERP.TAOBAO
                                                         // it when WarningText was empty.
                                                         m2.WarningText += " 存在未付款订单"; m2.WarningText = m2.WarningText.Trim();
                                                         bll_dd.Update(m2);
+                                                        sum = sum + 1;
                                                     }
                                                 }
                                             }
@@ -407,6 +418,7 @@ namespace NORNETO.Products.ERP.TAOBAO
                                                     {
                                                         m2.WarningText += " 订单已申请退款"; m2.WarningText = m2.WarningText.Trim();
                                                         bll_dd.Update(m2);
+                                                        sum = sum + 1;
                                                     }
                                                 }
                                             }
@@ -486,7 +498,7 @@ namespace NORNETO.Products.ERP.TAOBAO
 
         /// <summary>
         /// Fetches one SKU's properties. Returns null when the response cannot be parsed, and
-        /// callers skip the line in that case.
+        /// the trade import then leaves that trade for a later run.
         /// </summary>
         public XmlDocument skuget(string sku_id)
         {

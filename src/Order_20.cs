@@ -61,10 +61,9 @@ namespace NORNETO.Products.ERP.TAOBAO
                         {
                             Url = taobao_trades_sold_get_url("iid,tid,status,orders,created,refund_status,type", start.ToString("yyyy-MM-dd HH:mm:ss"), end.ToString("yyyy-MM-dd HH:mm:ss"), status, page.ToString(), "100");//获取精确总数
                             Thread.Sleep(500);
-                            // A failed parse sets doc to null. Later loop iterations then call
-                            // LoadXml on null and throw outside any catch, so one bad page ends
-                            // the import.
-                            try { doc.LoadXml(GetHtml(Url).ToString()); } catch (Exception ex) { doc = null; }
+                            // A failed parse sets doc to null and skips that page; the next page
+                            // loads into a new document.
+                            try { doc = new XmlDocument(); doc.LoadXml(GetHtml(Url).ToString()); } catch (Exception ex) { doc = null; }
                             if (doc != null)
                             {
                                 XmlNodeList ns = doc.SelectNodes("rsp/trade");
@@ -121,10 +120,9 @@ namespace NORNETO.Products.ERP.TAOBAO
                                             // skipped by the catch.
                                             string alipay = docdetail.SelectNodes("rsp/trade")[0].SelectSingleNode("alipay_no").InnerText;
                                             string zfje2 = docdetail.SelectNodes("rsp/trade")[0].SelectSingleNode("payment").InnerText;
-                                            // With no pay_time, the local current time is used,
-                                            // formatted with the machine culture rather than the
-                                            // API's "yyyy-MM-dd HH:mm:ss".
-                                            string payment_date = docdetail.SelectNodes("rsp/trade")[0].SelectSingleNode("pay_time") != null ? docdetail.SelectNodes("rsp/trade")[0].SelectSingleNode("pay_time").InnerText : DateTime.Now.ToString();
+                                            // With no pay_time, the local current time is used, in
+                                            // the API's "yyyy-MM-dd HH:mm:ss".
+                                            string payment_date = docdetail.SelectNodes("rsp/trade")[0].SelectSingleNode("pay_time") != null ? docdetail.SelectNodes("rsp/trade")[0].SelectSingleNode("pay_time").InnerText : DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
                                             string tbmsg2 = "";
                                             string wlfy2 = "0";
                                             string memo4 = "";
@@ -167,8 +165,7 @@ namespace NORNETO.Products.ERP.TAOBAO
                                             string item_meal_name_page = "";
 
                                             // Without the J_TabView element, the trade is skipped
-                                            // and not saved. The browser is not disposed on that
-                                            // path.
+                                            // and not saved, and the browser is disposed.
                                             HtmlElement detailDiv = CurrentWB.Document.All["J_TabView"];//详细
                                             if (detailDiv != null)
                                             {
@@ -203,6 +200,7 @@ namespace NORNETO.Products.ERP.TAOBAO
                                             }
                                             else
                                             {
+                                                CurrentWB.Dispose();
                                                 continue;
                                             }
 
@@ -516,7 +514,7 @@ namespace NORNETO.Products.ERP.TAOBAO
                         {
                             Url = taobao_trades_sold_get_url("iid,tid,status,orders,created,refund_status,type,buyer_nick", start.ToString("yyyy-MM-dd HH:mm:ss"), end.ToString("yyyy-MM-dd HH:mm:ss"), status, page.ToString(), "100");//获取精确总数
                             Thread.Sleep(500);
-                            try { doc.LoadXml(GetHtml(Url).ToString()); } catch (Exception ex) { doc = null; }
+                            try { doc = new XmlDocument(); doc.LoadXml(GetHtml(Url).ToString()); } catch (Exception ex) { doc = null; }
                             if (doc != null)
                             {
                                 XmlNodeList ns = doc.SelectNodes("rsp/trade");
@@ -562,6 +560,7 @@ namespace NORNETO.Products.ERP.TAOBAO
                                                         _ent.WarningText += " " + warningmsg;
                                                         _ent.WarningText = _ent.WarningText.Trim();
                                                         ddobj.Update(_ent);
+                                                        result++;
                                                     }
                                                 }
                                             }
@@ -591,6 +590,7 @@ namespace NORNETO.Products.ERP.TAOBAO
                                                         _ent.WarningText += " " + "订单已申请退款";
                                                         _ent.WarningText = _ent.WarningText.Trim();
                                                         ddobj.Update(_ent);
+                                                        result++;
                                                     }
                                                 }
                                             }

@@ -2,6 +2,7 @@ using System;
 using System.Data.SqlClient;
 using System.Linq;
 using System.Windows.Forms;
+using System.Xml.Linq;
 using Xunit;
 
 namespace NORNETO.Products.ERP.TAOBAO.Tests
@@ -57,6 +58,36 @@ namespace NORNETO.Products.ERP.TAOBAO.Tests
             Assert.Equal("已联系买家", Order("2011120502")["bz"]);
             Assert.Equal("WAIT_SELLER_AGREE", Order("2011120502")["TBZT"]);
             Assert.Equal("旧备注", Order("2011120101")["bz"]);
+        }
+
+        [Fact]
+        public void A_trade_whose_detail_or_sku_fails_is_left_for_the_next_import()
+        {
+            // The detail of one trade answers an error and the SKU of another cannot be fetched.
+            Platform.Rewrite = url => url.Contains("taobao.trade.get") && url.Contains("tid=2011112804") ? url + "0"
+                : url.Contains("sku_id=1000011") ? "http://www.taobao.com/no-such-page.htm" : url;
+            Assert.Equal(1, new Order().taobao_trades_sold_get(shop, Start, End, "WAIT_SELLER_SEND_GOODS", null));
+            Assert.Equal(1, TestDb.Query("select 1 from dd").Rows.Count);
+
+            Platform.Rewrite = null;
+            Assert.Equal(2, new Order().taobao_trades_sold_get(shop, Start, End, "WAIT_SELLER_SEND_GOODS", null));
+            Assert.Single(Lines("2011120101"));
+        }
+
+        [Fact]
+        public void A_page_that_fails_skips_only_that_page()
+        {
+            // 100 more trades in each status, made before the others, fill the first page; it fails.
+            Platform.Restart(data =>
+            {
+                for (int i = 0; i < 200; i++)
+                    data.Add(new XElement("trade", new XAttribute("tid", 2011100000 + i), new XAttribute("seller_nick", Platform.Nick), new XAttribute("buyer_nick", "buyer_x"),
+                        new XAttribute("status", i < 100 ? "WAIT_SELLER_SEND_GOODS" : "WAIT_BUYER_PAY"), new XAttribute("created", "2011-11-01 00:00:00")));
+            });
+            Platform.Rewrite = url => url.Contains("page_no=1&page_size=100") ? "http://www.taobao.com/no-such-page.htm" : url;
+            Assert.Equal(3, new Order_20().taobao_trades_sold_get(shop, Start, End, "WAIT_SELLER_SEND_GOODS", null));
+            new Order_20().taobao_trades_warning_get(shop, Start, End, "WAIT_BUYER_PAY");
+            Assert.Equal("未付款订单：2011121003", Order("2011120101")["WarningText"]);
         }
 
         [Fact]

@@ -5,6 +5,7 @@ using System.Data.SqlClient;
 using System.IO;
 using System.Net;
 using System.Text;
+using System.Xml.Linq;
 using NORNETO.Framework.Data;
 using TaobaoPlatform;
 
@@ -17,19 +18,49 @@ namespace NORNETO.Products.ERP.TAOBAO.Tests
         public const string Password = "shop-pass-1";
         private static PlatformServer server;
 
+        /// <summary>Where a test sends the module's REST calls instead: the address for each call's (null: as they are).</summary>
+        public static Func<string, string> Rewrite;
+
+        static Platform()
+        {
+            WebRequest.RegisterPrefix("http://sip.alisoft.com/", new Rewriting());
+        }
+
+        private class Rewriting : IWebRequestCreate
+        {
+            public WebRequest Create(Uri uri)
+            {
+                return WebRequest.CreateDefault(Rewrite == null ? uri : new Uri(Rewrite(uri.AbsoluteUri)));
+            }
+        }
+
         public static PlatformServer Server
         {
             get
             {
                 if (server == null)
-                {
-                    Uri proxy = WebRequest.DefaultWebProxy.GetProxy(new Uri("http://sip.alisoft.com/sip/rest"));
-                    server = new PlatformServer(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "platform-data.xml"), proxy.Port,
-                        ConfigurationManager.AppSettings["appkey"], ConfigurationManager.AppSettings["appsecret"]);
-                    server.Start();
-                }
+                    server = Start(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "platform-data.xml"));
                 return server;
             }
+        }
+
+        private static PlatformServer Start(string dataFile)
+        {
+            Uri proxy = WebRequest.DefaultWebProxy.GetProxy(new Uri("http://sip.alisoft.com/sip/rest"));
+            PlatformServer started = new PlatformServer(dataFile, proxy.Port, ConfigurationManager.AppSettings["appkey"], ConfigurationManager.AppSettings["appsecret"]);
+            started.Start();
+            return started;
+        }
+
+        /// <summary>Starts the platform again on its data file as the test changes it.</summary>
+        public static void Restart(Action<XElement> change)
+        {
+            XElement data = XElement.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "platform-data.xml"));
+            change(data);
+            string file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "changed-platform-data.xml");
+            data.Save(file);
+            Server.Dispose();
+            server = Start(file);
         }
 
         public const string Warehouse = "5C1E0A4B-7D21-4C3F-9E55-0A9D3C2B1F01";
@@ -39,6 +70,7 @@ namespace NORNETO.Products.ERP.TAOBAO.Tests
         public static string FreshShop(string nick = Nick, string password = Password)
         {
             TestDb.Fresh();
+            Rewrite = null;
             if (server != null) server.Dispose();
             server = null;
             server = Server;
