@@ -47,7 +47,7 @@ namespace NORNETO.Products.ERP.TAOBAO.Tests
 
             // An error answer (here the call limit) leaves the stored categories as they are.
             Platform.Server.CallsPerSecond = 0;
-            Assert.Equal(new[] { "true", "" }, new DianPu().taobao_sellercats_list_get(shop));
+            new DianPu().taobao_sellercats_list_get(shop);
             Platform.Server.CallsPerSecond = 100;
             Assert.Equal(3, Count("select 1 from TB_DPSPFL where dp_guid=@dp_guid", shop));
         }

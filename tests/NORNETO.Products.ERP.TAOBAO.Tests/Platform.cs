@@ -17,8 +17,9 @@ namespace NORNETO.Products.ERP.TAOBAO.Tests
         public const string Nick = "杭州衬衫店";
         public const string Password = "shop-pass-1";
         private static PlatformServer server;
+        private static readonly string DataFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "platform-data.xml");
 
-        /// <summary>Where a test sends the module's REST calls instead: the address for each call's (null: as they are).</summary>
+        /// <summary>A test's rule for the module's REST calls: the address each call goes to instead (null: none changes).</summary>
         public static Func<string, string> Rewrite;
 
         static Platform()
@@ -39,7 +40,7 @@ namespace NORNETO.Products.ERP.TAOBAO.Tests
             get
             {
                 if (server == null)
-                    server = Start(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "platform-data.xml"));
+                    server = Start(DataFile);
                 return server;
             }
         }
@@ -55,7 +56,7 @@ namespace NORNETO.Products.ERP.TAOBAO.Tests
         /// <summary>Starts the platform again on its data file as the test changes it.</summary>
         public static void Restart(Action<XElement> change)
         {
-            XElement data = XElement.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "platform-data.xml"));
+            XElement data = XElement.Load(DataFile);
             change(data);
             string file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "changed-platform-data.xml");
             data.Save(file);
