@@ -179,8 +179,8 @@ namespace NORNETO.Products.ERP.TAOBAO
             string url = DownDPSPFL_URL();
             System.Xml.XmlDocument xmldoc = new System.Xml.XmlDocument();
             object html = GetHtml(url);
-            // If the response is null, or has no seller_cat nodes (an error response), the delete is
-            // skipped and the stored categories stay.
+            // If the response is null, or has no seller_cat nodes (an error answer has none), the
+            // delete is skipped and the stored categories stay.
             if (html != null)
             {
                 xmldoc.LoadXml(html.ToString());
