@@ -274,7 +274,7 @@ namespace NORNETO.Products.ERP.TAOBAO
             // signature is computed over keys in sorted order, and the query string lists them in
             // that same order. A new parameter must be added to both places.
             string signature;
-            string method = Base._appkey;
+            string appkey = Base._appkey;
             string apiname = "taobao.itemcats.get.v2";
             string fields = "cid,parent_cid,name,is_parent,status,sort_order";
             string timestamp = _timestamp;
@@ -283,7 +283,7 @@ namespace NORNETO.Products.ERP.TAOBAO
             rparams.Add("fields", fields);
             rparams.Add("parent_cid", parent_cid);
             rparams.Add("sip_apiname", apiname);
-            rparams.Add("sip_appkey", method);
+            rparams.Add("sip_appkey", appkey);
             rparams.Add("sip_format", "xml");
             rparams.Add("sip_sessionid", sessionid);
             rparams.Add("sip_timestamp", timestamp);
@@ -295,13 +295,13 @@ namespace NORNETO.Products.ERP.TAOBAO
             apiname = HttpUtility.UrlEncode(apiname);
             timestamp = HttpUtility.UrlEncode(timestamp);
             sessionid = HttpUtility.UrlEncode(sessionid);
-            return "http://sip.alisoft.com/sip/rest?fields=" + fields + "&parent_cid=" + parent_cid + "&sip_apiname=" + apiname + "&sip_appkey=" + method + "&sip_format=xml&sip_sessionid=" + sessionid + "&sip_timestamp=" + timestamp + "&v=1.0&sip_sign=" + signature;
+            return "http://sip.alisoft.com/sip/rest?fields=" + fields + "&parent_cid=" + parent_cid + "&sip_apiname=" + apiname + "&sip_appkey=" + appkey + "&sip_format=xml&sip_sessionid=" + sessionid + "&sip_timestamp=" + timestamp + "&v=1.0&sip_sign=" + signature;
         }
         //获取类目属性
         private string DownLoad_LMSX_URL(string cid)
         {
             string signature;
-            string method = Base._appkey;
+            string appkey = Base._appkey;
             string apiname = "taobao.itemprops.get.v2";
             string fields = "pid,name,is_key_prop,is_sale_prop,is_color_prop,is_enum_prop,is_input_prop,child_template,must,multi,parent_pid,parent_vid,status,sort_order";
             string timestamp = _timestamp;
@@ -310,7 +310,7 @@ namespace NORNETO.Products.ERP.TAOBAO
             rparams.Add("cid", cid);
             rparams.Add("fields", fields);
             rparams.Add("sip_apiname", apiname);
-            rparams.Add("sip_appkey", method);
+            rparams.Add("sip_appkey", appkey);
             rparams.Add("sip_format", "xml");
             rparams.Add("sip_sessionid", sessionid);
             rparams.Add("sip_timestamp", timestamp);
@@ -320,13 +320,13 @@ namespace NORNETO.Products.ERP.TAOBAO
             apiname = HttpUtility.UrlEncode(apiname);
             timestamp = HttpUtility.UrlEncode(timestamp);
             sessionid = HttpUtility.UrlEncode(sessionid);
-            return "http://sip.alisoft.com/sip/rest?cid=" + cid + "&fields=" + fields + "&sip_apiname=" + apiname + "&sip_appkey=" + method + "&sip_format=xml&sip_sessionid=" + sessionid + "&sip_timestamp=" + timestamp + "&v=1.0&sip_sign=" + signature;
+            return "http://sip.alisoft.com/sip/rest?cid=" + cid + "&fields=" + fields + "&sip_apiname=" + apiname + "&sip_appkey=" + appkey + "&sip_format=xml&sip_sessionid=" + sessionid + "&sip_timestamp=" + timestamp + "&v=1.0&sip_sign=" + signature;
         }
         //获取类目属性值
         private string DownLoad_LMSXZ_URL(string cid)
         {
             string signature;
-            string method = Base._appkey;
+            string appkey = Base._appkey;
             string apiname = "taobao.itempropvalues.get";
             string fields = "pid,vid,name,status,sort_order";
             // The datetime parameter is fixed at "1970-1-1 00:00:00" rather than being taken from
@@ -339,7 +339,7 @@ namespace NORNETO.Products.ERP.TAOBAO
             rparams.Add("datetime", datetime);
             rparams.Add("fields", fields);
             rparams.Add("sip_apiname", apiname);
-            rparams.Add("sip_appkey", method);
+            rparams.Add("sip_appkey", appkey);
             rparams.Add("sip_format", "xml");
             rparams.Add("sip_sessionid", sessionid);
             rparams.Add("sip_timestamp", timestamp);
@@ -350,7 +350,7 @@ namespace NORNETO.Products.ERP.TAOBAO
             timestamp = HttpUtility.UrlEncode(timestamp);
             sessionid = HttpUtility.UrlEncode(sessionid);
             datetime = HttpUtility.UrlEncode(datetime);
-            return "http://sip.alisoft.com/sip/rest?cid=" + cid + "&datetime=" + datetime + "&fields=" + fields + "&sip_apiname=" + apiname + "&sip_appkey=" + method + "&sip_format=xml&sip_sessionid=" + sessionid + "&sip_timestamp=" + timestamp + "&v=1.0&sip_sign=" + signature;
+            return "http://sip.alisoft.com/sip/rest?cid=" + cid + "&datetime=" + datetime + "&fields=" + fields + "&sip_apiname=" + apiname + "&sip_appkey=" + appkey + "&sip_format=xml&sip_sessionid=" + sessionid + "&sip_timestamp=" + timestamp + "&v=1.0&sip_sign=" + signature;
         }
         #endregion
         #region 补商品过后的类目的属性和属性值
@@ -387,14 +387,14 @@ namespace NORNETO.Products.ERP.TAOBAO
         private string DownLoad_taobao_itemprops_get_URL(string cid)
         {
             string signature;
-            string method = Base._appkey;
+            string appkey = Base._appkey;
             string apiname = "taobao.itemprops.get";
             string timestamp = _timestamp;
             string sessionid = Base.gb_guid;
             SortedList rparams = new SortedList();
             rparams.Add("cid", cid);
             rparams.Add("sip_apiname", apiname);
-            rparams.Add("sip_appkey", method);
+            rparams.Add("sip_appkey", appkey);
             rparams.Add("sip_format", "xml");
             rparams.Add("sip_sessionid", sessionid);
             rparams.Add("sip_timestamp", timestamp);
@@ -404,7 +404,7 @@ namespace NORNETO.Products.ERP.TAOBAO
             apiname = HttpUtility.UrlEncode(apiname);
             timestamp = HttpUtility.UrlEncode(timestamp);
             sessionid = HttpUtility.UrlEncode(sessionid);
-            return "http://sip.alisoft.com/sip/rest?cid=" + cid + "&sip_apiname=" + apiname + "&sip_appkey=" + method + "&sip_format=xml&sip_sessionid=" + sessionid + "&sip_timestamp=" + timestamp + "&v=1.0&sip_sign=" + signature;
+            return "http://sip.alisoft.com/sip/rest?cid=" + cid + "&sip_apiname=" + apiname + "&sip_appkey=" + appkey + "&sip_format=xml&sip_sessionid=" + sessionid + "&sip_timestamp=" + timestamp + "&v=1.0&sip_sign=" + signature;
         }
         #endregion
     }

@@ -461,11 +461,11 @@ namespace NORNETO.Products.ERP.TAOBAO
         }
 
 
-        private string taobao_trade_get_url2222(string tid, string fields)
+        private string taobao_trade_fullinfo_get_url(string tid, string fields)
         {
             //淘宝连结参数//http://gw.api.taobao.com/router/rest
             //方法
-            string methodName = Base._appkey;
+            string appkey = Base._appkey;
             string method = "taobao.trade.fullinfo.get";
             string timeStamp = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
             string sessionKey = gb_guid;
@@ -474,7 +474,7 @@ namespace NORNETO.Products.ERP.TAOBAO
             SortedList param = new SortedList();
             param.Add("fields", fields);
             param.Add("method", method);
-            param.Add("api_key", methodName);
+            param.Add("api_key", appkey);
             param.Add("session", sessionKey);
             param.Add("timestamp", timeStamp);
             param.Add("tid", tid);
@@ -487,7 +487,7 @@ namespace NORNETO.Products.ERP.TAOBAO
             //布局Url
             string url = "http://gw.api.taobao.com/router/rest?fields=" + fields +
                           "&method=" + method +
-                          "&api_key=" + methodName +
+                          "&api_key=" + appkey +
                           "&session=" + sessionKey +
                           "&timestamp=" + timeStamp +
                           "&tid=" + tid +
@@ -523,7 +523,7 @@ namespace NORNETO.Products.ERP.TAOBAO
         {
             //淘宝连结参数//http://sip.alisoft.com/sip/rest
             //方法
-            string methodName = Base._appkey;
+            string appkey = Base._appkey;
             string sipApiName = "taobao.item.sku.get";
             string sipTimestamp = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
             string gb_guid = Base.gb_guid;
@@ -535,7 +535,7 @@ namespace NORNETO.Products.ERP.TAOBAO
             param.Add("fields", fields);
             param.Add("nick", nick);
             param.Add("sip_apiname", sipApiName);
-            param.Add("sip_appkey", methodName);
+            param.Add("sip_appkey", appkey);
             param.Add("sip_sessionid", gb_guid);
             param.Add("sip_timestamp", sipTimestamp);
             param.Add("sku_id", sku_id);
@@ -552,7 +552,7 @@ namespace NORNETO.Products.ERP.TAOBAO
             string url = "http://sip.alisoft.com/sip/rest?fields=" + fields +
                           "&nick=" + nick +
                           "&sip_apiname=" + sipApiName +
-                          "&sip_appkey=" + methodName +
+                          "&sip_appkey=" + appkey +
                           "&sip_sessionid=" + gb_guid +
                           "&sip_timestamp=" + sipTimestamp +
                           "&sku_id=" + sku_id +
@@ -565,7 +565,7 @@ namespace NORNETO.Products.ERP.TAOBAO
         {
             //淘宝连结参数//http://sip.alisoft.com/sip/rest
             //方法
-            string methodName = Base._appkey;
+            string appkey = Base._appkey;
             string sipApiName = "taobao.trades.sold.get";
             string sipTimestamp = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
             string gb_guid = Base.gb_guid;
@@ -578,7 +578,7 @@ namespace NORNETO.Products.ERP.TAOBAO
             param.Add("page_no", page_no);
             param.Add("page_size", page_size);
             param.Add("sip_apiname", sipApiName);
-            param.Add("sip_appkey", methodName);
+            param.Add("sip_appkey", appkey);
             param.Add("sip_sessionid", gb_guid);
             param.Add("sip_timestamp", sipTimestamp);
             param.Add("start_created", start_created);
@@ -601,7 +601,7 @@ namespace NORNETO.Products.ERP.TAOBAO
                           "&page_no=" + page_no +
                           "&page_size=" + page_size +
                           "&sip_apiname=" + sipApiName +
-                          "&sip_appkey=" + methodName +
+                          "&sip_appkey=" + appkey +
                           "&sip_sessionid=" + gb_guid +
                           "&sip_timestamp=" + sipTimestamp +
                           "&start_created=" + start_created +
@@ -616,7 +616,7 @@ namespace NORNETO.Products.ERP.TAOBAO
         {
             //淘宝连结参数//http://sip.alisoft.com/sip/rest
             //方法
-            string methodName = Base._appkey;
+            string appkey = Base._appkey;
             string sipApiName = "taobao.trade.get";
             string sipTimestamp = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
             string gb_guid = Base.gb_guid;
@@ -625,7 +625,7 @@ namespace NORNETO.Products.ERP.TAOBAO
             SortedList param = new SortedList();
             param.Add("fields", fields);
             param.Add("sip_apiname", sipApiName);
-            param.Add("sip_appkey", methodName);
+            param.Add("sip_appkey", appkey);
             param.Add("sip_sessionid", gb_guid);
             param.Add("sip_timestamp", sipTimestamp);
             param.Add("tid", tid);
@@ -639,7 +639,7 @@ namespace NORNETO.Products.ERP.TAOBAO
             //布局Url
             string url = "http://sip.alisoft.com/sip/rest?fields=" + fields +
                           "&sip_apiname=" + sipApiName +
-                          "&sip_appkey=" + methodName +
+                          "&sip_appkey=" + appkey +
                           "&sip_sessionid=" + gb_guid +
                           "&sip_timestamp=" + sipTimestamp +
                           "&tid=" + tid +

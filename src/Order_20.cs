@@ -438,7 +438,7 @@ namespace NORNETO.Products.ERP.TAOBAO
         /// <param name="tid"></param>
         /// <param name="fields"></param>
         /// <returns></returns>
-        private string taobao_trade_get_url2222(string tid, string fields)
+        private string taobao_trade_fullinfo_get_url(string tid, string fields)
         {
             string sign;
             string appkey = _appkey;
