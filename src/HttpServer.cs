@@ -10,8 +10,6 @@ namespace NORNETO.Products.ERP.TAOBAO
     {
         public string GetResponse(string url)
         {
-            string str;
-            string str1;
             try
             {
                 var resuStr = "";
@@ -47,8 +45,7 @@ namespace NORNETO.Products.ERP.TAOBAO
                             resuStr = Encoding.GetEncoding("gb2312").GetString(webStream.ToArray());
                             if (string.IsNullOrEmpty(resuStr))
                             {
-                                str1 = resuStr;
-                                return str1;
+                                return resuStr;
                             }
                             // The charset name is what follows charset=, with or without quotes
                             // around it: charset=utf-8, charset="utf-8" or charset='gbk'.
@@ -57,15 +54,13 @@ namespace NORNETO.Products.ERP.TAOBAO
                             characterSet = webChareSetMatch.Groups["charset"].ToString();
                             // No declared charset or gb2312 keeps the first decode and skips
                             // decoding twice.
-                            if ((string.IsNullOrEmpty(characterSet) ? true : string.Equals(characterSet.ToLower(), "gb2312")))
+                            if (string.IsNullOrEmpty(characterSet) || string.Equals(characterSet.ToLower(), "gb2312"))
                             {
-                                str1 = resuStr;
-                                return str1;
+                                return resuStr;
                             }
                             // An unknown charset name throws here and ends in the catch, giving
                             // "".
-                            str1 = Encoding.GetEncoding(characterSet).GetString(webStream.ToArray());
-                            return str1;
+                            return Encoding.GetEncoding(characterSet).GetString(webStream.ToArray());
                         }
                     }
                 }
@@ -74,9 +69,8 @@ namespace NORNETO.Products.ERP.TAOBAO
             {
                 // Any failure, including a timeout after 30 seconds, returns an empty string
                 // rather than throwing.
-                str = "";
+                return "";
             }
-            return str;
         }
     }
 }

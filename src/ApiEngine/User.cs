@@ -82,13 +82,13 @@ namespace NORNETO.Products.ERP.TAOBAO.ApiEngine
 
             // Uses the caller's browser when one is given and leaves disposing it to the caller. A
             // null argument creates a browser that is disposed once the sign-in is done.
-            TaobaoWebBrowser webBrowser1 = webBrowser != null ? webBrowser : new TaobaoWebBrowser();
+            TaobaoWebBrowser browser = webBrowser != null ? webBrowser : new TaobaoWebBrowser();
             string userName = shopInfo.nick;
             string pwd = System.Uri.EscapeDataString(CommonMethod.GetShopPwd(shopInfo.PWD));
-            bool signedIn = TopLogin.Login(webBrowser1, userName, pwd);
+            bool signedIn = TopLogin.Login(browser, userName, pwd);
             if (webBrowser == null)
             {
-                webBrowser1.Dispose();
+                browser.Dispose();
             }
             if (signedIn)
             {
@@ -106,16 +106,16 @@ namespace NORNETO.Products.ERP.TAOBAO.ApiEngine
             {
                 return false;
             }
-            TaobaoWebBrowser webBrowser1 = webBrowser != null ? webBrowser : new TaobaoWebBrowser();
-            webBrowser1.CustomerNavigate("http://my.taobao.com/mytaobao/home/my_taobao.jhtml");
+            TaobaoWebBrowser browser = webBrowser != null ? webBrowser : new TaobaoWebBrowser();
+            browser.CustomerNavigate("http://my.taobao.com/mytaobao/home/my_taobao.jhtml");
 
-            DoEvents(webBrowser1);
-            bool result = webBrowser1.Document != null && webBrowser1.Document.Body != null && webBrowser1.Document.Body.OuterText.Contains("小二在此恭候多时了");
+            DoEvents(browser);
+            bool result = browser.Document != null && browser.Document.Body != null && browser.Document.Body.OuterText.Contains("小二在此恭候多时了");
             // Only the browser this method created is disposed. A browser the caller passed in
             // stays open.
             if (webBrowser == null)
             {
-                webBrowser1.Dispose();
+                browser.Dispose();
                 GC.Collect();
             }
 

@@ -19,9 +19,7 @@ namespace NORNETO.Products.ERP.TAOBAO.InvokeResult
         {
             get
             {
-                var a = new LoginResult();
-                a.IsSucceeded = false;
-                return a;
+                return new LoginResult() { IsSucceeded = false };
             }
         }
     }
