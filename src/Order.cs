@@ -62,18 +62,18 @@ namespace NORNETO.Products.ERP.TAOBAO
 
                         int count = 1;
                         XmlNode total_results = xml.SelectSingleNode("rsp/totalResults");
-                        int sum_2 = total_results != null ? int.Parse(total_results.InnerText) : 0;
+                        int total = total_results != null ? int.Parse(total_results.InnerText) : 0;
                         // Page count is the ceiling of totalResults / 100, with at least one page.
                         // Examples: 0 or 99 gives 1, 100 gives 1, 250 gives 3. A missing
                         // totalResults node counts as 0, so one page is still read.
-                        if (sum_2 / 100 == 0)
+                        if (total / 100 == 0)
                         {
                             count = 1;
                         }
                         else
                         {
-                            count = sum_2 / 100;
-                            if (sum_2 % 100 > 0)
+                            count = total / 100;
+                            if (total % 100 > 0)
                             {
                                 count = count + 1;
                             }
@@ -113,9 +113,8 @@ namespace NORNETO.Products.ERP.TAOBAO
                                             Application.DoEvents();
                                         }
                                         string ypsssz = "";
-                                        XmlDocument doc1 = new XmlDocument();
                                         string lydh = nodeList[j].SelectSingleNode("tid").InnerText;
-                                        string status_taobao = nodeList[j].SelectSingleNode("created").InnerText;
+                                        string created = nodeList[j].SelectSingleNode("created").InnerText;
                                         string status_refund = nodeList[j].SelectSingleNode("refund_status") != null ? nodeList[j].SelectSingleNode("refund_status").InnerText.Trim() : "";
                                         SqlParameter[] p = { 
                             new SqlParameter("@lydh", lydh),
@@ -130,7 +129,7 @@ namespace NORNETO.Products.ERP.TAOBAO
                                         if (iRecord != -1)
                                         {
                                             System.Threading.Thread.Sleep(500);
-                                            doc1 = taobao_trade_get(lydh);
+                                            XmlDocument doc1 = taobao_trade_get(lydh);
                                             // An answer without the trade (an error) skips it.
                                             if (doc1 != null && doc1.SelectSingleNode("rsp/trade") != null)
                                             {
@@ -149,7 +148,7 @@ namespace NORNETO.Products.ERP.TAOBAO
                                                 bz = doc1.SelectNodes("rsp/trade")[0].SelectSingleNode("seller_memo") != null ? doc1.SelectNodes("rsp/trade")[0].SelectSingleNode("seller_memo").InnerText : "";
                                                 // The platform can send the text "Null" for an empty
                                                 // memo, so it is stripped before the length check
-                                                // above.
+                                                // below.
                                                 bz = bz.Replace("Null", "").Trim();
                                                 // On a refund change (-2) with a non-empty seller
                                                 // memo, only the memo of the existing order is
@@ -189,10 +188,8 @@ namespace NORNETO.Products.ERP.TAOBAO
                                                         // service fee and CS11/CS12 yumi1. Changing that row
                                                         // changes what is parsed.
                                                         yc_wlfy = ParseHtml.GetContent_wlfy(ctlHtml, GlobalParams.list_sysparams.Where(c => c.Guid.ToUpper() == "6E7611EE-D096-4F88-A9DA-D7115E52F136").ToList()[0].CS15, GlobalParams.list_sysparams.Where(c => c.Guid.ToUpper() == "6E7611EE-D096-4F88-A9DA-D7115E52F136").ToList()[0].CS16);
-                                                        string ctlHtml2 = ctlList.InnerHtml;
-                                                        string hefee1 = ParseHtml.GetContent(ctlHtml2, GlobalParams.list_sysparams.Where(c => c.Guid.ToUpper() == "6E7611EE-D096-4F88-A9DA-D7115E52F136").ToList()[0].CS13, GlobalParams.list_sysparams.Where(c => c.Guid.ToUpper() == "6E7611EE-D096-4F88-A9DA-D7115E52F136").ToList()[0].CS14);
-                                                        string ctlHtml3 = ctlList.InnerText;
-                                                        string yumi1 = ParseHtml.GetContent(ctlHtml3, GlobalParams.list_sysparams.Where(c => c.Guid.ToUpper() == "6E7611EE-D096-4F88-A9DA-D7115E52F136").ToList()[0].CS11, GlobalParams.list_sysparams.Where(c => c.Guid.ToUpper() == "6E7611EE-D096-4F88-A9DA-D7115E52F136").ToList()[0].CS12);
+                                                        string hefee1 = ParseHtml.GetContent(ctlHtml, GlobalParams.list_sysparams.Where(c => c.Guid.ToUpper() == "6E7611EE-D096-4F88-A9DA-D7115E52F136").ToList()[0].CS13, GlobalParams.list_sysparams.Where(c => c.Guid.ToUpper() == "6E7611EE-D096-4F88-A9DA-D7115E52F136").ToList()[0].CS14);
+                                                        string yumi1 = ParseHtml.GetContent(ctlList.InnerText, GlobalParams.list_sysparams.Where(c => c.Guid.ToUpper() == "6E7611EE-D096-4F88-A9DA-D7115E52F136").ToList()[0].CS11, GlobalParams.list_sysparams.Where(c => c.Guid.ToUpper() == "6E7611EE-D096-4F88-A9DA-D7115E52F136").ToList()[0].CS12);
                                                         // The cash-on-delivery icon in the page sets iSign
                                                         // to 1, which is passed to p_TB_DD_ADD.
                                                         if (ctlList.InnerHtml.IndexOf("cod-icon.png") > 0)
@@ -243,18 +240,17 @@ namespace NORNETO.Products.ERP.TAOBAO
                                                                 if (NodeOrderDetail[k].SelectSingleNode("sku_id") != null)
                                                                 {
                                                                     sku_id = NodeOrderDetail[k].SelectSingleNode("sku_id").InnerText;
-                                                                    XmlDocument xml2 = new XmlDocument();
                                                                     System.Threading.Thread.Sleep(500);
-                                                                    xml2 = skuget(sku_id);
+                                                                    XmlDocument skuxml = skuget(sku_id);
                                                                     // If the SKU lookup fails, the trade is not
                                                                     // saved, so a later run imports it whole.
-                                                                    if (xml2 == null)
+                                                                    if (skuxml == null)
                                                                     {
                                                                         ypsssz = null;
                                                                         break;
                                                                     }
-                                                                    if (xml2.SelectNodes("rsp/sku")[0] != null)
-                                                                        spdmc2 = xml2.SelectNodes("rsp/sku")[0].SelectSingleNode("properties").InnerText;
+                                                                    if (skuxml.SelectNodes("rsp/sku")[0] != null)
+                                                                        spdmc2 = skuxml.SelectNodes("rsp/sku")[0].SelectSingleNode("properties").InnerText;
                                                                     else
                                                                         spdmc2 = "";
                                                                 }
@@ -270,7 +266,7 @@ namespace NORNETO.Products.ERP.TAOBAO
                                                         }
                                                         // An empty return string means the order was added,
                                                         // and only then is it counted in the returned total.
-                                                        if (ypsssz != null && new DD().p_TB_DD_ADD(mjzh, lydh, zfbjyh, paymoney, yc_wlfy, yumi, ypsssz, bz, dp_guid, yumi1, hefee1, mjbz, yhxydd, status_taobao, paydate, iSign, hefee, wzmc) == "")//新增
+                                                        if (ypsssz != null && new DD().p_TB_DD_ADD(mjzh, lydh, zfbjyh, paymoney, yc_wlfy, yumi, ypsssz, bz, dp_guid, yumi1, hefee1, mjbz, yhxydd, created, paydate, iSign, hefee, wzmc) == "")//新增
                                                         {
                                                             sum = sum + 1;
                                                         }
@@ -327,15 +323,15 @@ namespace NORNETO.Products.ERP.TAOBAO
 
                         int count = 1;
                         XmlNode total_results = xml.SelectSingleNode("rsp/totalResults");
-                        int sum_2 = total_results != null ? int.Parse(total_results.InnerText) : 0;
-                        if (sum_2 / 100 == 0)
+                        int total = total_results != null ? int.Parse(total_results.InnerText) : 0;
+                        if (total / 100 == 0)
                         {
                             count = 1;
                         }
                         else
                         {
-                            count = sum_2 / 100;
-                            if (sum_2 % 100 > 0)
+                            count = total / 100;
+                            if (total % 100 > 0)
                             {
                                 count = count + 1;
                             }
@@ -361,7 +357,6 @@ namespace NORNETO.Products.ERP.TAOBAO
                                 {
                                     for (int j = 0; j < nodeList.Count; j++)
                                     {
-                                        XmlDocument doc1 = new XmlDocument();
                                         string lydh = nodeList[j].SelectSingleNode("tid").InnerText;
                                         string mjzh = nodeList[j].SelectSingleNode("buyer_nick").InnerText;
                                         // For an unpaid trade, every unaudited, non-voided order
@@ -369,7 +364,7 @@ namespace NORNETO.Products.ERP.TAOBAO
                                         // just an order with this trade id.
                                         if (status == "WAIT_BUYER_PAY")
                                         {
-                                            List<VW_DDListInfo> list4 = new VW_DDList().GetList(
+                                            List<VW_DDListInfo> ddList = new VW_DDList().GetList(
                                               new List<QueryCriteria>() 
                                 {
                                     new QueryCriteria(){FieldName="DP_GUID",Comparison=EnumSqlComparison.Equal,Value=dp_guid},
@@ -379,20 +374,20 @@ namespace NORNETO.Products.ERP.TAOBAO
                                    });
 
 
-                                            if (list4.Count > 0)
+                                            if (ddList.Count > 0)
                                             {
-                                                foreach (var o4 in list4)
+                                                foreach (var item in ddList)
                                                 {
-                                                    var m2 = bll_dd.GetEntity(o4.Guid);
+                                                    var ddInfo = bll_dd.GetEntity(item.Guid);
                                                     // The Contains check keeps the warning from being
                                                     // appended twice when the same trade is seen on
                                                     // later runs.
-                                                    if (!m2.WarningText.Contains("存在未付款订单"))
+                                                    if (!ddInfo.WarningText.Contains("存在未付款订单"))
                                                     {
                                                         // The leading space separates warnings. Trim removes
                                                         // it when WarningText was empty.
-                                                        m2.WarningText += " 存在未付款订单"; m2.WarningText = m2.WarningText.Trim();
-                                                        bll_dd.Update(m2);
+                                                        ddInfo.WarningText += " 存在未付款订单"; ddInfo.WarningText = ddInfo.WarningText.Trim();
+                                                        bll_dd.Update(ddInfo);
                                                         sum = sum + 1;
                                                     }
                                                 }
@@ -403,21 +398,21 @@ namespace NORNETO.Products.ERP.TAOBAO
                                         if (status == "申请退款")
                                         {
 
-                                            List<VW_DDListInfo> list4 = new VW_DDList().GetList(
+                                            List<VW_DDListInfo> ddList = new VW_DDList().GetList(
                                          new List<QueryCriteria>() 
                                 {
                                     new QueryCriteria(){FieldName="LYDH",Comparison=EnumSqlComparison.In,Value=lydh},
                                      new QueryCriteria(){FieldName="ZF",Comparison=EnumSqlComparison.Equal,Value=0}
                                    });
-                                            if (list4.Count > 0)
+                                            if (ddList.Count > 0)
                                             {
-                                                foreach (var o4 in list4)
+                                                foreach (var item in ddList)
                                                 {                                                    
-                                                    var m2 = bll_dd.GetEntity(o4.Guid);
-                                                    if (!m2.WarningText.Contains("订单已申请退款"))
+                                                    var ddInfo = bll_dd.GetEntity(item.Guid);
+                                                    if (!ddInfo.WarningText.Contains("订单已申请退款"))
                                                     {
-                                                        m2.WarningText += " 订单已申请退款"; m2.WarningText = m2.WarningText.Trim();
-                                                        bll_dd.Update(m2);
+                                                        ddInfo.WarningText += " 订单已申请退款"; ddInfo.WarningText = ddInfo.WarningText.Trim();
+                                                        bll_dd.Update(ddInfo);
                                                         sum = sum + 1;
                                                     }
                                                 }
@@ -441,23 +436,16 @@ namespace NORNETO.Products.ERP.TAOBAO
         public XmlDocument taobao_trade_get(string tid)
         {
             string url = taobao_trade_get_url(tid, "buyer_nick,title,type,created,sid,buyer_message,tid,seller_rate,buyer_rate,status,payment,alipay_no,pay_time,end_time,out_sid,modified,buyer_obtain_point_fee,buyer_memo,seller_memo,point_fee,real_point_fee,total_fee,orders,refund_status");
-            XmlDocument xml2 = new XmlDocument();
+            XmlDocument xml = new XmlDocument();
             try
             {
-                xml2.LoadXml(GetHtml(url).ToString());
+                xml.LoadXml(GetHtml(url).ToString());
             }
             catch
             {
-                xml2 = null;
+                xml = null;
             }
-            if (xml2 != null)
-            {
-                return xml2;
-            }
-            else
-            {
-                return null;
-            }
+            return xml;
         }
 
 
@@ -503,20 +491,16 @@ namespace NORNETO.Products.ERP.TAOBAO
         public XmlDocument skuget(string sku_id)
         {
             string url = skuget_url(sku_id, "sku_id,tid,properties,quantity,outer_id");
-            XmlDocument xml2 = new XmlDocument();
+            XmlDocument xml = new XmlDocument();
             try
             {
-                xml2.LoadXml(GetHtml(url).ToString());
+                xml.LoadXml(GetHtml(url).ToString());
             }
             catch
             {
-                xml2 = null;
+                xml = null;
             }
-            if (xml2 != null)
-            {
-                return xml2;
-            }
-            return null;
+            return xml;
         }
 
         private string skuget_url(string sku_id, string fields)
