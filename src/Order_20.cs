@@ -81,7 +81,6 @@ namespace NORNETO.Products.ERP.TAOBAO
                                             }
 
                                             string Orders = "";
-                                            XmlDocument docdetail = new XmlDocument();
                                             string tbnum = ns[j].SelectSingleNode("tid").InnerText;
                                             string Created = ns[j].SelectSingleNode("created").InnerText;
                                             string tbstatus = ns[j].SelectSingleNode("refund_status") != null ? ns[j].SelectSingleNode("refund_status").InnerText.Trim() : "";
@@ -111,7 +110,7 @@ namespace NORNETO.Products.ERP.TAOBAO
                                             // Returns null when the detail response is not XML.
                                             // The reads below then throw, and the catch around the
                                             // trade drops it silently.
-                                            docdetail = taobao_trade_get(tbnum);//获取订单详情
+                                            XmlDocument docdetail = taobao_trade_get(tbnum);//获取订单详情
 
                                             string tbnick = docdetail.SelectNodes("rsp/trade")[0].SelectSingleNode("buyer_nick") != null ? docdetail.SelectNodes("rsp/trade")[0].SelectSingleNode("buyer_nick").InnerText : "";
                                             // alipay_no, payment, iid, num, price, adjust_fee,
@@ -125,7 +124,6 @@ namespace NORNETO.Products.ERP.TAOBAO
                                             string payment_date = docdetail.SelectNodes("rsp/trade")[0].SelectSingleNode("pay_time") != null ? docdetail.SelectNodes("rsp/trade")[0].SelectSingleNode("pay_time").InnerText : DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
                                             string tbmsg2 = "";
                                             string wlfy2 = "0";
-                                            string memo4 = "";
                                             string memo3 = "";
                                             string cod2 = "0";
                                             string taobao_memo_buyer2 = "";
@@ -170,19 +168,16 @@ namespace NORNETO.Products.ERP.TAOBAO
                                             if (detailDiv != null)
                                             {
                                                 memo1 = detailDiv.InnerText;
-                                                string content_log = detailDiv.InnerHtml;
+                                                string content = detailDiv.InnerHtml;
                                                 // The start and end markers for each page field come
                                                 // from the system parameter row with this Guid:
                                                 // CS15/CS16 for shipping, CS13/CS14 for the message,
                                                 // and CS11/CS12 for the package. If that row is
                                                 // missing, [0] throws and the trade is skipped.
-                                                wlfy2 = ParseHtml.GetContent_wlfy(content_log, GlobalParams.list_sysparams.Where(o => o.Guid.ToUpper() == "6E7611EE-D096-4F88-A9DA-D7115E52F136").ToList()[0].CS15, GlobalParams.list_sysparams.Where(o => o.Guid.ToUpper() == "6E7611EE-D096-4F88-A9DA-D7115E52F136").ToList()[0].CS16);
-                                                string content = detailDiv.InnerHtml;
-                                                
+                                                wlfy2 = ParseHtml.GetContent_wlfy(content, GlobalParams.list_sysparams.Where(o => o.Guid.ToUpper() == "6E7611EE-D096-4F88-A9DA-D7115E52F136").ToList()[0].CS15, GlobalParams.list_sysparams.Where(o => o.Guid.ToUpper() == "6E7611EE-D096-4F88-A9DA-D7115E52F136").ToList()[0].CS16);
                                                 tbmsg2 = ParseHtml.GetContent(content, GlobalParams.list_sysparams.Where(o => o.Guid.ToUpper() == "6E7611EE-D096-4F88-A9DA-D7115E52F136").ToList()[0].CS13, GlobalParams.list_sysparams.Where(o => o.Guid.ToUpper() == "6E7611EE-D096-4F88-A9DA-D7115E52F136").ToList()[0].CS14);
 
-                                                string content3 = detailDiv.InnerText;
-                                                item_meal_name_page = ParseHtml.GetContent(content3, GlobalParams.list_sysparams.Where(o => o.Guid.ToUpper() == "6E7611EE-D096-4F88-A9DA-D7115E52F136").ToList()[0].CS11, GlobalParams.list_sysparams.Where(o => o.Guid.ToUpper() == "6E7611EE-D096-4F88-A9DA-D7115E52F136").ToList()[0].CS12);
+                                                item_meal_name_page = ParseHtml.GetContent(detailDiv.InnerText, GlobalParams.list_sysparams.Where(o => o.Guid.ToUpper() == "6E7611EE-D096-4F88-A9DA-D7115E52F136").ToList()[0].CS11, GlobalParams.list_sysparams.Where(o => o.Guid.ToUpper() == "6E7611EE-D096-4F88-A9DA-D7115E52F136").ToList()[0].CS12);
 
                                                 // Payment type is 1 when the page shows the
                                                 // cash-on-delivery icon. The "> 0" check misses a
@@ -216,32 +211,32 @@ namespace NORNETO.Products.ERP.TAOBAO
                                             // from growing across many trades.
                                             GC.Collect();
 
-                                            XmlNodeList n2 = docdetail.SelectNodes("rsp/trade/orders/order");//获取子交易
-                                            for (int i = 0; i < n2.Count; i++)
+                                            XmlNodeList orderNodes = docdetail.SelectNodes("rsp/trade/orders/order");//获取子交易
+                                            for (int i = 0; i < orderNodes.Count; i++)
                                             {
                                                 #region
                                                 // item_meal_name is overwritten on each line, so
                                                 // only the last order line's value reaches the save
                                                 // call.
-                                                item_meal_name = n2[i].SelectSingleNode("item_meal_name") != null ? n2[i].SelectSingleNode("item_meal_name").InnerText : "";//产品类型
+                                                item_meal_name = orderNodes[i].SelectSingleNode("item_meal_name") != null ? orderNodes[i].SelectSingleNode("item_meal_name").InnerText : "";//产品类型
 
-                                                string productguid2 = n2[i].SelectSingleNode("iid").InnerText;
-                                                string num2 = n2[i].SelectSingleNode("num").InnerText;
-                                                string price2 = n2[i].SelectSingleNode("price").InnerText;//实际成交价
-                                                string price_adjust = n2[i].SelectSingleNode("adjust_fee").InnerText;//调整价格
-                                                string price_total = n2[i].SelectSingleNode("total_fee").InnerText;//商品总价格
-                                                string lydh = n2[i].SelectSingleNode("tid").InnerText;
-                                                string xiaoshoustate2 = n2[i].SelectSingleNode("status") != null ? n2[i].SelectSingleNode("status").InnerText : "";
+                                                string productguid2 = orderNodes[i].SelectSingleNode("iid").InnerText;
+                                                string num2 = orderNodes[i].SelectSingleNode("num").InnerText;
+                                                string price2 = orderNodes[i].SelectSingleNode("price").InnerText;//实际成交价
+                                                string price_adjust = orderNodes[i].SelectSingleNode("adjust_fee").InnerText;//调整价格
+                                                string price_total = orderNodes[i].SelectSingleNode("total_fee").InnerText;//商品总价格
+                                                string lydh = orderNodes[i].SelectSingleNode("tid").InnerText;
+                                                string xiaoshoustate2 = orderNodes[i].SelectSingleNode("status") != null ? orderNodes[i].SelectSingleNode("status").InnerText : "";
                                                 // Only lines waiting for the seller to ship go into
                                                 // Orders. If a trade has none, it is saved with an
                                                 // empty line list.
                                                 if (xiaoshoustate2.Trim() == "WAIT_SELLER_SEND_GOODS")
                                                 {
                                                     //检查淘宝编码
-                                                    string ttaobaoguid2 = n2[i].SelectSingleNode("sku_id") != null ? n2[i].SelectSingleNode("sku_id").InnerText : string.Empty;
-                                                    string taobaotitle2 = n2[i].SelectSingleNode("title").InnerText;
+                                                    string ttaobaoguid2 = orderNodes[i].SelectSingleNode("sku_id") != null ? orderNodes[i].SelectSingleNode("sku_id").InnerText : string.Empty;
+                                                    string taobaotitle2 = orderNodes[i].SelectSingleNode("title").InnerText;
 
-                                                    string skuproperty2 = n2[i].SelectSingleNode("sku_properties_name") != null ? n2[i].SelectSingleNode("sku_properties_name").InnerText : string.Empty;
+                                                    string skuproperty2 = orderNodes[i].SelectSingleNode("sku_properties_name") != null ? orderNodes[i].SelectSingleNode("sku_properties_name").InnerText : string.Empty;
                                                     // Each line is
                                                     // "iid#sku_id#num#price#adjust_fee#total_fee#title#sku_properties$".
                                                     // A '#' or '$' inside the title or the properties
@@ -338,11 +333,7 @@ namespace NORNETO.Products.ERP.TAOBAO
             {
                 result = null;
             }
-            if (result != null)
-            {
-                return result;
-            }
-            return null;
+            return result;
         }
 
         /// <summary>
@@ -394,11 +385,7 @@ namespace NORNETO.Products.ERP.TAOBAO
             {
                 result = null;
             }
-            if (result != null)
-            {
-                return result;
-            }
-            return null;
+            return result;
         }
 
         private string skuget_url(string sku_id, string fields)
@@ -524,7 +511,6 @@ namespace NORNETO.Products.ERP.TAOBAO
                                     {
                                         #region 解析交易单号
 
-                                        XmlDocument docdetail = new XmlDocument();
                                         string tbnum = ns[j].SelectSingleNode("tid").InnerText;
                                         // buyer_nick is read without a null check and there is no
                                         // catch here, so a trade without it ends the whole run.
@@ -532,12 +518,12 @@ namespace NORNETO.Products.ERP.TAOBAO
                                         #region 查找付款订单数目
                                         if (status == "WAIT_BUYER_PAY")
                                         {
-                                            V_DD ddobj2 = new V_DD();
+                                            V_DD vdd = new V_DD();
 
                                             // Orders match by shop and buyer nickname, so every
                                             // unaudited, non-voided order of that buyer is
                                             // flagged, not just this trade.
-                                            List<V_DDInfo> _list = ddobj2.GetList(new List<QueryCriteria>()
+                                            List<V_DDInfo> _list = vdd.GetList(new List<QueryCriteria>()
                                             {
                                                 new QueryCriteria{ FieldName ="DP_GUID", Comparison = EnumSqlComparison.Equal, Value = dp_guid}, 
                                                 new QueryCriteria{ FieldName ="HYMC", Comparison = EnumSqlComparison.Equal, Value = buyer_nick }, 
@@ -569,17 +555,17 @@ namespace NORNETO.Products.ERP.TAOBAO
                                         #region 查找退款订单数目
                                         if (status == "申请退款")
                                         {
-                                            V_DD ddobj3 = new V_DD();
+                                            V_DD vdd = new V_DD();
 
-                                            List<V_DDInfo> _list1 = ddobj3.GetList(new List<QueryCriteria>()
+                                            List<V_DDInfo> _list = vdd.GetList(new List<QueryCriteria>()
                                             {
                                                 new QueryCriteria{ FieldName ="LYDH", Comparison = EnumSqlComparison.Like, Value = tbnum }, 
                                                 new QueryCriteria{ FieldName ="ZF", Comparison = EnumSqlComparison.Equal, Value = 0 }, 
                                             });
 
-                                            if (_list1.Count > 0)
+                                            if (_list.Count > 0)
                                             {
-                                                foreach (var item in _list1)
+                                                foreach (var item in _list)
                                                 {
                                                     //退款订单
                                                     DDInfo _ent = ddobj.GetEntity(item.Guid);
