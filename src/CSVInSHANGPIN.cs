@@ -21,8 +21,7 @@ namespace NORNETO.Products.ERP.TAOBAO
         {
             int results = 0;
 
-            DataSet jxcDataset = new DataSet();
-            jxcDataset = Get_FileData_AsDataSet(sFile);
+            DataSet jxcDataset = Get_FileData_AsDataSet(sFile);
             if (jxcDataset != null)
             {
                 try
@@ -45,7 +44,7 @@ namespace NORNETO.Products.ERP.TAOBAO
                             string num = myTable.Rows[i]["宝贝数量"].ToString();  //宝贝数量
                             string youXQ = myTable.Rows[i]["有效期"].ToString();  //有效期
                             string yunFCD = myTable.Rows[i]["运费承担"].ToString();  //运费承担
-                            string yingBao = myTable.Rows[i]["平邮"].ToString();  //平邮
+                            string pingYou = myTable.Rows[i]["平邮"].ToString();  //平邮
                             string kuaiDi = myTable.Rows[i]["快递"].ToString();  //快递
                             string EMS = myTable.Rows[i]["EMS"].ToString();  //EMS
                             string FaPiao = myTable.Rows[i]["发票"].ToString();  //发票
@@ -64,13 +63,13 @@ namespace NORNETO.Products.ERP.TAOBAO
                             string spdm2 = myTable.Rows[i]["商家编码"].ToString();  //商品编码
 
                             //XTP="def4e730e43_W_T.jpg:0"
-                            string sjbh = XTP.Split(':')[0];
+                            string imageName = XTP.Split(':')[0];
                             byte[] xts = null;
                             // When no file matches, images is passed as null.
-                            if (File.Exists(Path.Combine(imageFolder, sjbh + ".jpg")))
+                            if (File.Exists(Path.Combine(imageFolder, imageName + ".jpg")))
                             {
                                 MemoryStream ms = new MemoryStream();
-                                System.Drawing.Image myImage = System.Drawing.Image.FromFile(Path.Combine(imageFolder, sjbh + ".jpg"));
+                                System.Drawing.Image myImage = System.Drawing.Image.FromFile(Path.Combine(imageFolder, imageName + ".jpg"));
                                 myImage.Save(ms, System.Drawing.Imaging.ImageFormat.Jpeg);
                                 xts = ms.ToArray();
 
@@ -80,7 +79,7 @@ namespace NORNETO.Products.ERP.TAOBAO
                             }
                             // The arguments are passed by position, so spdm2 lands in the sjbh
                             // parameter (@spdm) and spmc lands in spdm2 (@spdm2).
-                            if (!insertdata(spdm2, spmc, baoBeiLM, dianPuLM, xinJiuDC, sheng, shi, chuShouFS, price, num, youXQ, yunFCD, yingBao, kuaiDi,
+                            if (!insertdata(spdm2, spmc, baoBeiLM, dianPuLM, xinJiuDC, sheng, shi, chuShouFS, price, num, youXQ, yunFCD, pingYou, kuaiDi,
                                 EMS, FaPiao, baoXiu, zidongChongFa, chuChuangTuiJian, baoBeiMS, baoBeiSX, XSSXZH, xts))
                             {
                                 results++;

@@ -105,7 +105,7 @@ namespace NORNETO.Products.ERP.TAOBAO
                                 new SqlParameter("@create", create),
                                 new SqlParameter("@modified", modified)
                             };
-                            SqlHelper.ExecuteNonQuery(sqlconnstr, CommandType.Text, sqlstr.ToString(), parms);
+                            SqlHelper.ExecuteNonQuery(sqlconnstr, CommandType.Text, sqlstr, parms);
                         }
                         catch (Exception ex) { ex.Message.ToString(); }
 
@@ -196,7 +196,7 @@ namespace NORNETO.Products.ERP.TAOBAO
                     // The delete and the inserts do not share a transaction. If an insert fails,
                     // that category is missing and the remaining inserts continue.
                     string sql = " delete from TB_DPSPFL where dp_guid=@dp_guid ";
-                    SqlHelper.ExecuteNonQuery(sqlconnstr, CommandType.Text, sql.ToString(), new SqlParameter("@dp_guid", dp_guid ?? ""));
+                    SqlHelper.ExecuteNonQuery(sqlconnstr, CommandType.Text, sql, new SqlParameter("@dp_guid", dp_guid ?? ""));
 
                     for (int i = 0; i < mylist.Count; i++)
                     {
@@ -223,7 +223,7 @@ namespace NORNETO.Products.ERP.TAOBAO
                                 new SqlParameter("@pic_url", pict_url),
                                 new SqlParameter("@sort_order", sort_order)
                             };
-                            SqlHelper.ExecuteNonQuery(sqlconnstr, CommandType.Text, sql.ToString(), parms);
+                            SqlHelper.ExecuteNonQuery(sqlconnstr, CommandType.Text, sql, parms);
                         }
                         catch (Exception ex) { ex.Message.ToString(); }
 

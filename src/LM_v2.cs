@@ -89,7 +89,7 @@ namespace NORNETO.Products.ERP.TAOBAO
                                 new SqlParameter("@is_parent", is_parent),
                                 new SqlParameter("@status", status),
                                 new SqlParameter("@sort_order", sort_order)};
-                            int returnresult = SqlHelper.ExecuteNonQuery(MyBase.sqlstr, CommandType.Text, sql, parameters);
+                            SqlHelper.ExecuteNonQuery(MyBase.sqlstr, CommandType.Text, sql, parameters);
                             // Branch categories recurse into their children. Only leaf categories
                             // have their properties and property values fetched.
                             if (is_parent == "true")
@@ -193,7 +193,7 @@ namespace NORNETO.Products.ERP.TAOBAO
                             new SqlParameter("@multi", multi),
                             new SqlParameter("@status", status),
                             new SqlParameter("@sort_order", sort_order)};
-                        int returnresult = SqlHelper.ExecuteNonQuery(MyBase.sqlstr, CommandType.Text, sql, parameters);
+                        SqlHelper.ExecuteNonQuery(MyBase.sqlstr, CommandType.Text, sql, parameters);
                     }
                     catch
                     {
@@ -259,7 +259,7 @@ namespace NORNETO.Products.ERP.TAOBAO
                             new SqlParameter("@name", name),
                             new SqlParameter("@status", status),
                             new SqlParameter("@sort_order", sort_order)};
-                        int returnresult = SqlHelper.ExecuteNonQuery(MyBase.sqlstr, CommandType.Text, sql, parameters);
+                        SqlHelper.ExecuteNonQuery(MyBase.sqlstr, CommandType.Text, sql, parameters);
                     }
                     catch
                     {

@@ -38,8 +38,7 @@ namespace NORNETO.Products.ERP.TAOBAO
                         //商品查询
                         if (url != null)
                         {
-                            XmlDocument doc = new XmlDocument();
-                            doc = doInsertIntoBabyB(url, images);
+                            XmlDocument doc = doInsertIntoBabyB(url, images);
 
                             if (doc != null)
                             {
@@ -142,8 +141,7 @@ namespace NORNETO.Products.ERP.TAOBAO
             mswrite.Write("--" + strBoundary + "--" + strBoundaryN);
             mswrite.Flush();
 
-            Stream requestStream = null;
-            requestStream = webrequest.GetRequestStream();
+            Stream requestStream = webrequest.GetRequestStream();
             ms.WriteTo(requestStream);
             requestStream.Close();
             //获取响应
@@ -177,8 +175,6 @@ namespace NORNETO.Products.ERP.TAOBAO
 
             string res = "";
 
-            DataTable dt = new DataTable();
-            DataSet ds = new DataSet();
             SqlParameter[] prams = {new SqlParameter("@DP_GUID",dp_guid),
                             new SqlParameter("@CK_GUID",ckguid),
                             new SqlParameter("@KW_GUID",kwguid),
@@ -186,12 +182,12 @@ namespace NORNETO.Products.ERP.TAOBAO
                   
                   
             };
-            ds = SqlHelper.ExecuteDataset(sqlconnstr, CommandType.StoredProcedure, "p_TB_SHANGPIN_GetInfo", prams);
+            DataSet ds = SqlHelper.ExecuteDataset(sqlconnstr, CommandType.StoredProcedure, "p_TB_SHANGPIN_GetInfo", prams);
             if (ds.Tables.Count != 5)
             {
                 return null;
             }
-            dt = ds.Tables[0];
+            DataTable dt = ds.Tables[0];
             if (dt.Rows.Count == 1)
             {
                 if (dt.Rows[0]["images"] is DBNull)
@@ -598,7 +594,6 @@ new SqlParameter("@SXJ","XJ"),
         /// <returns></returns>
         public string taobao_items_onsale_get(string dp_guid, ToolStripStatusLabel statusProcess)
         {
-            string sqlconnstr = MyBase.sqlstr;
             string url = null;
             string url1 = null;
 
@@ -678,7 +673,6 @@ new SqlParameter("@SXJ","XJ"),
         /// <returns></returns>
         public string taobao_items_instock_get(string dp_guid, ToolStripStatusLabel statusProcess)
         {
-            string sqlconnstr = MyBase.sqlstr;
             string url = null;
             string url1 = null;
 
@@ -1015,9 +1009,8 @@ new SqlParameter("@SXJ","XJ"),
                 //刷新session
                 if (this.doLogin(Guid.NewGuid().ToString(), Base.user, Base.pwd))
                 {
-                    DataSet SPXX1 = new DataSet();
                     SqlParameter[] dpprams = { new SqlParameter("@dp_guid", dp_guid) };
-                    SPXX1 = SqlHelper.ExecuteDataset(sqlstr, CommandType.Text, "select sp_guid from tb_dpph where zdtbkc=1 and dp_guid=@dp_guid", dpprams);
+                    DataSet SPXX1 = SqlHelper.ExecuteDataset(sqlstr, CommandType.Text, "select sp_guid from tb_dpph where zdtbkc=1 and dp_guid=@dp_guid", dpprams);
                     for (int kk = 0; kk < SPXX1.Tables[0].Rows.Count; kk++)
                     {
 
@@ -1032,15 +1025,13 @@ new SqlParameter("@SXJ","XJ"),
             string sqlconnstr = MyBase.sqlstr;
             string url = null;
 
-            DataTable dt = new DataTable();
-            DataSet ds = new DataSet();
             SqlParameter[] prams2 = {new SqlParameter("@DP_GUID",dp_guid),
                  
                             new SqlParameter("@SP_GUID",sp_guid)
                   
                   
             };
-            ds = SqlHelper.ExecuteDataset(sqlconnstr, CommandType.StoredProcedure, "p_TB_SKU_Str_AUTO_UPDATE_SPKC", prams2);
+            DataSet ds = SqlHelper.ExecuteDataset(sqlconnstr, CommandType.StoredProcedure, "p_TB_SKU_Str_AUTO_UPDATE_SPKC", prams2);
 
             if (ds.Tables[0].Rows.Count > 0)
             {
